@@ -1,0 +1,74 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+public class PlayerGraze : MonoBehaviour
+{
+    [Header("Graze")]
+    [SerializeField] private int scorePerGraze = 10;
+    [SerializeField] private float grazeRadius = 0.6f;
+
+    [Header("Exclude Hitbox (Optional)")]
+    [Tooltip("当たり判定の半径。未設定なら PlayerHitbox の CircleCollider2D から推定する")]
+    [SerializeField] private float hitboxRadius = 0.12f;
+    [SerializeField] private bool autoDetectHitboxRadius = true;
+
+    [Header("Filter (Optional)")]
+    [Tooltip("EnemyBulletを置いているLayerに絞ると軽くなる（未設定=Everything）")]
+    [SerializeField] private LayerMask enemyBulletMask = ~0;
+
+    [Tooltip("一定時間ごとに破棄済み参照を掃除する（HashSetが増え続けるのを防ぐ）")]
+    [SerializeField] private float pruneInterval = 2f;
+
+    private readonly HashSet<EnemyBullet> grazed = new HashSet<EnemyBullet>();
+    private readonly Collider2D[] hits = new Collider2D[64];
+    private float pruneTimer;
+
+    private void Awake()
+    {
+        if (autoDetectHitboxRadius)
+        {
+            // PlayerHitboxがどこかの子にいる前提で最初に拾う
+            PlayerHitbox hb = GetComponentInChildren<PlayerHitbox>();
+            if (hb != null)
+            {
+                CircleCollider2D c = hb.GetComponent<CircleCollider2D>();
+                if (c != null)
+                {
+                    hitboxRadius = c.radius * Mathf.Max(hb.transform.lossyScale.x, hb.transform.lossyScale.y);
+                }
+            }
+        }
+    }
+
+    private void Update()
+    {
+        pruneTimer -= Time.deltaTime;
+        if (pruneTimer <= 0f)
+        {
+            pruneTimer = pruneInterval;
+            grazed.RemoveWhere(b => b == null);
+        }
+
+        // OverlapCircleNonAllocで弾を拾う（trigger同士も拾う）
+        int count = Physics2D.OverlapCircleNonAlloc(transform.position, grazeRadius, hits, enemyBulletMask);
+        for (int i = 0; i < count; i++)
+        {
+            Collider2D hit = hits[i];
+            if (hit == null) continue;
+
+            if (!hit.CompareTag("EnemyBullet")) continue;
+
+            EnemyBullet bullet = hit.GetComponent<EnemyBullet>();
+            if (bullet == null) continue;
+
+            // ★ ここで除外：距離が hitboxRadius 以下なら被弾域として無視
+            float dist = Vector2.Distance(transform.position, hit.transform.position);
+            if (dist <= hitboxRadius) continue;
+
+            if (grazed.Add(bullet))
+            {
+                GameSession.AddGraze(scorePerGraze);
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public static class GameRestartUtility
+{
+    public static void Restart()
+    {
+        Application.Quit();
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+[CreateAssetMenu(menuName = "Boss/Patterns/Sample NonSpell")]
+public class SampleNonSpellPattern : Stage1_1_NonSpellPattern
+{
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+[DisallowMultipleComponent]
+public sealed class BombImmune : MonoBehaviour
+{
+}

@@ -1,0 +1,6 @@
+#nullable disable
+using UnityEngine;
+
+public sealed class TitleExtrasRuntime
+{
+}

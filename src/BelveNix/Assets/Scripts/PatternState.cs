@@ -1,0 +1,1 @@
+public struct PatternState { public float cooldown; public float angle; public float phaseElapsed; }
