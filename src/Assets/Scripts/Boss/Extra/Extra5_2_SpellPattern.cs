@@ -46,7 +46,7 @@ public sealed class Extra5_2_SpellPattern : BulletPattern, IBossPhaseLifecycle
         if (rig != null)
         {
             rig.ResetTwinLayoutToBaseline();
-            rig.SetVisible(sakuraVisible: true, yukinoVisible: false);
+            rig.SetVisible(sakura: true, yukino: false);
         }
     }
 

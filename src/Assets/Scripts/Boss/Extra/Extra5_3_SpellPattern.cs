@@ -255,7 +255,7 @@ public sealed class Extra5_3_SpellPattern : BulletPattern, IBossPhaseLifecycle
         if (rig != null)
         {
             rig.ResetTwinLayoutToBaseline();
-            rig.SetVisible(sakuraVisible: false, yukinoVisible: true);
+            rig.SetVisible(sakura: false, yukino: true);
         }
     }
 
