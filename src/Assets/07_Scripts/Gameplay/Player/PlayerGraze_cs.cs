@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using UnityEngine;
 
 public class PlayerGraze : MonoBehaviour
@@ -16,12 +15,7 @@ public class PlayerGraze : MonoBehaviour
     [Tooltip("EnemyBulletを置いているLayerに絞ると軽くなる（未設定=Everything）")]
     [SerializeField] private LayerMask enemyBulletMask = ~0;
 
-    [Tooltip("一定時間ごとに破棄済み参照を掃除する（HashSetが増え続けるのを防ぐ）")]
-    [SerializeField] private float pruneInterval = 2f;
-
-    private readonly HashSet<EnemyBullet> grazed = new HashSet<EnemyBullet>();
     private readonly Collider2D[] hits = new Collider2D[64];
-    private float pruneTimer;
 
     private void Awake()
     {
@@ -42,13 +36,6 @@ public class PlayerGraze : MonoBehaviour
 
     private void Update()
     {
-        pruneTimer -= Time.deltaTime;
-        if (pruneTimer <= 0f)
-        {
-            pruneTimer = pruneInterval;
-            grazed.RemoveWhere(b => b == null);
-        }
-
         // OverlapCircleNonAllocで弾を拾う（trigger同士も拾う）
         int count = Physics2D.OverlapCircleNonAlloc(transform.position, grazeRadius, hits, enemyBulletMask);
         for (int i = 0; i < count; i++)
@@ -65,10 +52,12 @@ public class PlayerGraze : MonoBehaviour
             float dist = Vector2.Distance(transform.position, hit.transform.position);
             if (dist <= hitboxRadius) continue;
 
-            if (grazed.Add(bullet))
-            {
-                GameSession.AddGraze(scorePerGraze);
-            }
+            // プール再利用時は GameObjectPool が後付けコンポーネント（目印）を外すので、再びグレイズ対象になる
+            if (bullet.GetComponent<GrazedMark>() != null) continue;
+            bullet.gameObject.AddComponent<GrazedMark>();
+            GameSession.AddGraze(scorePerGraze);
         }
     }
+
+    private sealed class GrazedMark : MonoBehaviour { }
 }
