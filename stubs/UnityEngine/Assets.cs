@@ -32,8 +32,6 @@ namespace UnityEngine
 
         private Texture2D() { m_Pixels = new Color[0]; }
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             m_Width = width;
@@ -47,13 +45,6 @@ namespace UnityEngine
         public void SetPixel(int x, int y, Color color)
         {
             if (x >= 0 && y >= 0 && x < m_Width && y < m_Height) m_Pixels[y * m_Width + x] = color;
-        }
-
-        public Color GetPixel(int x, int y)
-        {
-            x = Mathf.Clamp(x, 0, m_Width - 1);
-            y = Mathf.Clamp(y, 0, m_Height - 1);
-            return m_Pixels.Length == 0 ? new Color(0f, 0f, 0f, 0f) : m_Pixels[y * m_Width + x];
         }
 
         public void Apply() { }
@@ -78,10 +69,8 @@ namespace UnityEngine
             m_PixelsPerUnit = pixelsPerUnit,
         };
 
-        public Texture2D texture => m_Texture;
         public Rect rect => m_Rect;
         public Vector2 pivot => m_Pivot;
-        public float pixelsPerUnit => m_PixelsPerUnit;
 
         /// <summary>Local bounds in world units: size = rect size / pixelsPerUnit, centred around the pivot.</summary>
         public Bounds bounds
@@ -164,8 +153,5 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         private AudioClip() { }
-
-        /// <summary>Every clip lasts one second in the stand-in.</summary>
-        public float length => 1f;
     }
 }

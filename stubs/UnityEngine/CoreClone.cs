@@ -131,7 +131,6 @@ namespace UnityEngine
         internal static string Root => Path.Combine(AppContext.BaseDirectory, "Resources");
 
         public static T Load<T>(string path) where T : Object => Load(path, typeof(T)) as T;
-        public static Object Load(string path) => Load(path, typeof(Object));
 
         public static Object Load(string path, Type type)
         {
@@ -152,16 +151,6 @@ namespace UnityEngine
             asset.name = Path.GetFileName(path);
             return loaded[key] = asset;
         }
-
-        public static T[] LoadAll<T>(string path) where T : Object
-        {
-            var dir = Path.Combine(Root, path);
-            if (!Directory.Exists(dir)) return new T[0];
-            return Directory.GetFiles(dir).Select(f => Load<T>(Path.Combine(path, Path.GetFileNameWithoutExtension(f)).Replace('\\', '/')))
-                            .Where(a => a != null).Distinct().ToArray();
-        }
-
-        public static void UnloadUnusedAssets() { }
 
         private static bool IsText(string file) => new[] { ".txt", ".csv", ".json", ".bytes", ".xml", ".tsv" }.Contains(Path.GetExtension(file).ToLowerInvariant());
 

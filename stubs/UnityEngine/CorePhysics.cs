@@ -5,8 +5,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum RigidbodyType2D { Dynamic, Kinematic, Static }
-    public enum RigidbodyInterpolation2D { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode2D { Discrete, Continuous }
 
     public class Rigidbody2D : Component
     {
@@ -14,13 +12,7 @@ namespace UnityEngine
         public float gravityScale = 1f;
         public RigidbodyType2D bodyType;
         public Vector2 velocity;
-        public float angularVelocity;
-        public bool isKinematic { get => bodyType == RigidbodyType2D.Kinematic; set => bodyType = value ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
-        public RigidbodyInterpolation2D interpolation;
-        public CollisionDetectionMode2D collisionDetectionMode;
-        public bool freezeRotation;
         public Vector2 position { get => transform.position; set => transform.position = value; }
-        public void MovePosition(Vector2 p) => position = p;
     }
 
     public abstract class Collider2D : Behaviour
@@ -33,7 +25,6 @@ namespace UnityEngine
         public Bounds bounds => new Bounds(Center, HalfExtents * 2f);
         public abstract Vector2 ClosestPoint(Vector2 position);
         internal abstract bool Overlaps(Collider2D other);
-        public bool OverlapPoint(Vector2 p) => (ClosestPoint(p) - p).sqrMagnitude < 1e-8f;
     }
 
     public class CircleCollider2D : Collider2D
@@ -56,7 +47,6 @@ namespace UnityEngine
     public class BoxCollider2D : Collider2D
     {
         public Vector2 size = Vector2.one;
-        public float edgeRadius;
         private Vector2 Half { get { var s = transform.lossyScale; return new Vector2(Mathf.Abs(size.x * s.x), Mathf.Abs(size.y * s.y)) * 0.5f; } }
         private float Angle => transform.eulerAngles.z * Mathf.Deg2Rad;
         private Vector2 AxisX => new Vector2(Mathf.Cos(Angle), Mathf.Sin(Angle));
@@ -145,7 +135,6 @@ namespace UnityEngine
                     if (c is MonoBehaviour mb && !mb.destroyed && self != null && other != null) Engine.Call(mb, message, other);
         }
 
-        public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results) => OverlapCircleNonAlloc(point, radius, results, -1);
         public static int OverlapCircleNonAlloc(Vector2 point, float radius, Collider2D[] results, int layerMask)
         {
             int n = 0;
@@ -154,18 +143,12 @@ namespace UnityEngine
         }
         public static Collider2D[] OverlapCircleAll(Vector2 point, float radius, int layerMask = -1)
             => Live().Where(c => (layerMask & (1 << c.gameObject.layer)) != 0 && (c.ClosestPoint(point) - point).sqrMagnitude <= radius * radius).ToArray();
-        public static Collider2D OverlapCircle(Vector2 point, float radius, int layerMask = -1) => OverlapCircleAll(point, radius, layerMask).FirstOrDefault();
     }
-
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public class Camera : Behaviour
     {
         public bool orthographic;
         public float orthographicSize = 5f;
-        public Color backgroundColor;
-        public CameraClearFlags clearFlags;
-        public float depth;
         public float aspect => (float)Screen.width / Screen.height;
 
         public static Camera main => Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"));
@@ -180,7 +163,5 @@ namespace UnityEngine
             var l = new Vector3((v.x - 0.5f) * 2f * orthographicSize * aspect, (v.y - 0.5f) * 2f * orthographicSize, v.z);
             return transform.position + transform.rotation * l;
         }
-        public Vector3 WorldToScreenPoint(Vector3 p) { var v = WorldToViewportPoint(p); return new Vector3(v.x * Screen.width, v.y * Screen.height, v.z); }
-        public Vector3 ScreenToWorldPoint(Vector3 s) => ViewportToWorldPoint(new Vector3(s.x / Screen.width, s.y / Screen.height, s.z));
     }
 }

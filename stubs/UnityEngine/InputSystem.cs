@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using System.Text.Encodings.Web;
-using System.Text.Json;
 using UnityEngine.InputSystem.Utilities;
 
 namespace UnityEngine.InputSystem.Utilities
@@ -26,15 +24,14 @@ namespace UnityEngine.InputSystem.Utilities
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 
     public struct InputBinding
     {
-        public InputBinding(string path, string action = null, string groups = null, string processors = null, string interactions = null, string name = null)
+        public InputBinding(string path, string action = null, string processors = null, string interactions = null, string name = null)
         {
             this.path = path;
             this.action = action;
-            this.groups = groups;
             this.name = name;
             overridePath = null;
             isComposite = false;
@@ -45,7 +42,6 @@ namespace UnityEngine.InputSystem
         public string path { get; set; }
         public string overridePath { get; set; }
         public string action { get; set; }
-        public string groups { get; set; }
         public bool isComposite { get; set; }
         public bool isPartOfComposite { get; set; }
         public string effectivePath => overridePath ?? path;
@@ -86,34 +82,15 @@ namespace UnityEngine.InputSystem
         private bool WasPressedLastFrame() => Keys().Any(k => (Input.GetKey(k) && !Input.GetKeyDown(k)) || Input.GetKeyUp(k));
 
         public bool WasPressedThisFrame() => enabled && IsPressed() && !WasPressedLastFrame();
-        public bool WasReleasedThisFrame() => enabled && !IsPressed() && WasPressedLastFrame();
-        public bool triggered => WasPressedThisFrame();
 
         public override string ToString() => name ?? "<Unnamed>";
     }
 
     public static class InputActionSetupExtensions
     {
-        public struct BindingSyntax
+        public static void AddBinding(this InputAction action, string path, string interactions = null, string processors = null)
         {
-            private readonly InputAction m_Action;
-            private readonly int m_Index;
-
-            internal BindingSyntax(InputAction action, int index) { m_Action = action; m_Index = index; }
-
-            public BindingSyntax WithGroup(string group)
-            {
-                var b = m_Action.m_Bindings[m_Index];
-                b.groups = string.IsNullOrEmpty(b.groups) ? group : b.groups + ";" + group;
-                m_Action.m_Bindings[m_Index] = b;
-                return this;
-            }
-        }
-
-        public static BindingSyntax AddBinding(this InputAction action, string path, string interactions = null, string processors = null, string groups = null)
-        {
-            action.m_Bindings.Add(new InputBinding(path, action.name, groups));
-            return new BindingSyntax(action, action.m_Bindings.Count - 1);
+            action.m_Bindings.Add(new InputBinding(path, action.name));
         }
     }
 
@@ -124,44 +101,6 @@ namespace UnityEngine.InputSystem
             var b = action.m_Bindings[bindingIndex];
             b.overridePath = path;
             action.m_Bindings[bindingIndex] = b;
-        }
-
-        public static void RemoveBindingOverride(this InputAction action, int bindingIndex) => action.ApplyBindingOverride(bindingIndex, null);
-
-        public static void RemoveAllBindingOverrides(this InputAction action)
-        {
-            for (int i = 0; i < action.m_Bindings.Count; i++) action.RemoveBindingOverride(i);
-        }
-
-        private class OverrideJson
-        {
-            public List<OverrideEntry> bindings { get; set; } = new List<OverrideEntry>();
-        }
-
-        private class OverrideEntry
-        {
-            public int index { get; set; }
-            public string path { get; set; }
-        }
-
-        /// <summary>The action's overrides as JSON: {"bindings":[{"index":0,"path":"&lt;Keyboard&gt;/x"}]}.</summary>
-        public static string SaveBindingOverridesAsJson(this InputAction action)
-        {
-            var data = new OverrideJson();
-            for (int i = 0; i < action.m_Bindings.Count; i++)
-                if (action.m_Bindings[i].overridePath != null)
-                    data.bindings.Add(new OverrideEntry { index = i, path = action.m_Bindings[i].overridePath });
-            return JsonSerializer.Serialize(data, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
-        }
-
-        public static void LoadBindingOverridesFromJson(this InputAction action, string json, bool removeExisting = true)
-        {
-            if (removeExisting) action.RemoveAllBindingOverrides();
-            if (string.IsNullOrEmpty(json)) return;
-            var data = JsonSerializer.Deserialize<OverrideJson>(json);
-            if (data?.bindings == null) return;
-            foreach (var e in data.bindings)
-                if (e.index >= 0 && e.index < action.m_Bindings.Count) action.ApplyBindingOverride(e.index, e.path);
         }
 
         public static RebindingOperation PerformInteractiveRebinding(this InputAction action, int bindingIndex = -1)
@@ -191,8 +130,6 @@ namespace UnityEngine.InputSystem
 
             public InputAction action { get; }
             public bool started { get; private set; }
-            public bool completed { get; private set; }
-            public bool canceled { get; private set; }
 
             public RebindingOperation WithControlsExcluding(string path) { m_Excluded.Add(path); return this; }
             public RebindingOperation WithControlsHavingToMatchPath(string path) { m_Included.Add(path); return this; }
@@ -206,7 +143,6 @@ namespace UnityEngine.InputSystem
                 if (action.enabled)
                     throw new InvalidOperationException($"Cannot rebind action '{action}' while it is enabled");
                 started = true;
-                completed = canceled = false;
                 Engine.EarlyUpdate += OnEarlyUpdate;
                 return this;
             }
@@ -215,7 +151,6 @@ namespace UnityEngine.InputSystem
             {
                 if (!started) return;
                 Stop();
-                canceled = true;
                 m_OnCancel?.Invoke(this);
             }
 
@@ -245,7 +180,6 @@ namespace UnityEngine.InputSystem
                     int index = m_BindingIndex >= 0 ? m_BindingIndex : 0;
                     if (index < action.m_Bindings.Count) action.ApplyBindingOverride(index, path);
                     Stop();
-                    completed = true;
                     m_OnComplete?.Invoke(this);
                     return;
                 }
@@ -253,27 +187,13 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public class InputControl
-    {
-        internal InputControl(string path, string name, string displayName)
-        {
-            this.path = path;
-            this.name = name;
-            this.displayName = displayName;
-        }
-
-        public string path { get; }
-        public string name { get; }
-        public string displayName { get; }
-    }
-
     public static class InputControlPath
     {
         [Flags]
-        public enum HumanReadableStringOptions { None = 0, OmitDevice = 1 << 1, UseShortNames = 1 << 2 }
+        public enum HumanReadableStringOptions { None = 0, OmitDevice = 1 << 1 }
 
         /// <summary>"&lt;Keyboard&gt;/leftShift" → "Left Shift [Keyboard]", or "Left Shift" with OmitDevice.</summary>
-        public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None, InputControl control = null)
+        public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None)
         {
             if (string.IsNullOrEmpty(path)) return "";
             string device = null, controlPath = path;

@@ -92,7 +92,6 @@ namespace UnityEngine
     public static class JsonUtility
     {
         static readonly JsonSerializerOptions Compact = MakeOptions(false);
-        static readonly JsonSerializerOptions Pretty = MakeOptions(true);
 
         static JsonSerializerOptions MakeOptions(bool indented)
         {
@@ -131,12 +130,10 @@ namespace UnityEngine
             }
         }
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-
-        public static string ToJson(object obj, bool prettyPrint)
+        public static string ToJson(object obj)
         {
             if (obj == null) return "";
-            return JsonSerializer.Serialize(obj, obj.GetType(), prettyPrint ? Pretty : Compact);
+            return JsonSerializer.Serialize(obj, obj.GetType(), Compact);
         }
 
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));

@@ -4,10 +4,10 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum SpriteDrawMode { Simple, Sliced, Tiled }
-    public enum SpriteTileMode { Continuous, Adaptive }
-    public enum SpriteMaskInteraction { None, VisibleInsideMask, VisibleOutsideMask }
-    public enum SpriteSortPoint { Center, Pivot }
+    public enum SpriteDrawMode { Simple }
+    public enum SpriteTileMode { Continuous }
+    public enum SpriteMaskInteraction { None }
+    public enum SpriteSortPoint { Center }
 
     public class Renderer : Component
     {
@@ -106,26 +106,20 @@ namespace UnityEngine
         }
 
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-        public Vector3 GetPosition(int index) => m_Positions[index];
-
-        public void SetPositions(Vector3[] positions)
-        {
-            for (int i = 0; i < positions.Length && i < m_Positions.Length; i++) m_Positions[i] = positions[i];
-        }
     }
 
-    public enum ParticleSystemShapeType { Sphere, Hemisphere, Cone, Box, Circle, Edge, Rectangle }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemShapeType { Cone = 2, Box, Circle }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemRenderMode { Billboard, None = 5 }
 
     public class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; }
     }
 
-    /// <summary>Keeps the settings the modules write; Play/Stop only flip isPlaying (no particles).</summary>
+    /// <summary>Keeps the settings the modules write; Play/Stop do nothing (no particles).</summary>
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
     {
@@ -138,7 +132,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) { constantMin = constant; constantMax = constant; }
             public MinMaxCurve(float min, float max) { constantMin = min; constantMax = max; }
 
-            public float constant { get => constantMax; set { constantMin = value; constantMax = value; } }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -186,7 +179,6 @@ namespace UnityEngine
         }
 
         [SerializeField] private Settings m_Settings = new Settings();
-        [NonSerialized] private bool m_Playing;
 
         public MainModule main => new MainModule(m_Settings);
         public EmissionModule emission => new EmissionModule(m_Settings);
@@ -196,10 +188,8 @@ namespace UnityEngine
         public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule(m_Settings);
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule(m_Settings);
 
-        public bool isPlaying => m_Playing;
-
-        public void Play(bool withChildren = true) => m_Playing = true;
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) => m_Playing = false;
+        public void Play(bool withChildren = true) { }
+        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { }
         public void Clear(bool withChildren = true) { }
 
         public struct MainModule

@@ -8,7 +8,6 @@ namespace TMPro
     {
         TopLeft, Top, TopRight,
         Left, Center, Right,
-        BottomLeft, Bottom, BottomRight,
     }
 
     public class TMP_FontAsset : Object { }
