@@ -99,23 +99,47 @@ namespace UnityEngine
 
         internal static void Clear() => touching.Clear();
 
+        private const float Cell = 1f;
+
         internal static void Simulate()
         {
+            // Broad phase: a grid of 1-unit cells, so each body is checked only against the colliders near it.
             var all = Live().Select(c => (c, rb: c.attachedRigidbody, center: c.Center, half: c.HalfExtents)).ToList();
-            var now = new HashSet<(Collider2D, Collider2D)>();
-            foreach (var a in all.Where(x => x.rb != null))
-                foreach (var b in all)
+            var grid = new Dictionary<(int, int), List<int>>();
+            for (int i = 0; i < all.Count; i++)
+                foreach (var cell in Cells(all[i].center, all[i].half))
                 {
-                    if (a.c == b.c || !(a.c.isTrigger || b.c.isTrigger) || a.rb == b.rb) continue;
-                    var key = a.c.GetInstanceID() < b.c.GetInstanceID() ? (a.c, b.c) : (b.c, a.c);
-                    if (now.Contains(key)) continue;
-                    var d = a.center - b.center;
-                    if (Mathf.Abs(d.x) > a.half.x + b.half.x || Mathf.Abs(d.y) > a.half.y + b.half.y || !a.c.Overlaps(b.c)) continue;
-                    now.Add(key);
+                    if (!grid.TryGetValue(cell, out var list)) grid[cell] = list = new List<int>();
+                    list.Add(i);
                 }
+            var now = new HashSet<(Collider2D, Collider2D)>();
+            for (int i = 0; i < all.Count; i++)
+            {
+                var a = all[i];
+                if (a.rb == null) continue;
+                foreach (var cell in Cells(a.center, a.half))
+                    foreach (int j in grid[cell])
+                    {
+                        var b = all[j];
+                        if (i == j || !(a.c.isTrigger || b.c.isTrigger) || a.rb == b.rb) continue;
+                        var key = a.c.GetInstanceID() < b.c.GetInstanceID() ? (a.c, b.c) : (b.c, a.c);
+                        if (now.Contains(key)) continue;
+                        var d = a.center - b.center;
+                        if (Mathf.Abs(d.x) > a.half.x + b.half.x || Mathf.Abs(d.y) > a.half.y + b.half.y || !a.c.Overlaps(b.c)) continue;
+                        now.Add(key);
+                    }
+            }
             foreach (var p in now) Send(p, touching.Contains(p) ? "OnTriggerStay2D" : "OnTriggerEnter2D");
             foreach (var p in touching) if (!now.Contains(p)) Send(p, "OnTriggerExit2D");
             touching = now;
+        }
+
+        private static IEnumerable<(int, int)> Cells(Vector2 center, Vector2 half)
+        {
+            int x0 = Mathf.FloorToInt((center.x - half.x) / Cell), x1 = Mathf.FloorToInt((center.x + half.x) / Cell);
+            int y0 = Mathf.FloorToInt((center.y - half.y) / Cell), y1 = Mathf.FloorToInt((center.y + half.y) / Cell);
+            for (int x = x0; x <= x1; x++)
+                for (int y = y0; y <= y1; y++) yield return (x, y);
         }
 
         private static void Send((Collider2D a, Collider2D b) pair, string message)
