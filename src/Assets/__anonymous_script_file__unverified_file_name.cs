@@ -42,7 +42,7 @@ public sealed class DebugStart : MonoBehaviour
         int stage = Mathf.Max(1, startStage);
 
         var cp = (startPoint == StartPoint.Waves)
-            ? CheckpointManager.Checkpoint.Wave
+            ? CheckpointManager.Checkpoint.Waves
             : CheckpointManager.Checkpoint.Boss;
 
         sm.RestartFromCheckpoint(stage, cp);
