@@ -76,7 +76,11 @@ public static class Scenes
         Txt("Txt_Spell", bossUi);
         Txt("Txt_Time", bossUi);
         Obj("BossPortrait", area, typeof(Image));
-        Obj("BossHpBar", area, typeof(BossHpBarUI));
+        var hpBar = Obj("BossHpBar", area, typeof(BossHpBarUI)).C<BossHpBarUI>();
+        var barRoot = Obj("Bar", hpBar.transform, typeof(Image));
+        var survival = Obj("SurvivalBlock", barRoot.transform, typeof(Image));
+        survival.SetActive(false);
+        Set(hpBar, "barRoot", barRoot, "fill", Obj("Fill", barRoot.transform, typeof(Image)).C<RectTransform>(), "survivalBlock", survival);
 
         var ui = Obj("UIManager", null, typeof(UIManager)).C<UIManager>();
         var hud = Obj("HUD", canvas).transform;
