@@ -10,23 +10,23 @@ namespace UnityEngine
 {
     internal static class Cloner
     {
-        internal static Object Instantiate(Object original, Transform parent, Vector3? position, Quaternion? rotation, bool keepLocal = false)
+        internal static Object Instantiate(Object original, Vector3? position, Quaternion? rotation)
         {
             if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is GameObject go) return Engine.Deferred(() => CloneTree(go, parent, position, rotation, keepLocal));
+            if (original is GameObject go) return Engine.Deferred(() => CloneTree(go, position, rotation));
             if (original is Component comp)
             {
-                var clone = (GameObject)Instantiate(comp.gameObject, parent, position, rotation, keepLocal);
+                var clone = (GameObject)Instantiate(comp.gameObject, position, rotation);
                 int index = comp.gameObject.components.IndexOf(comp);
                 return clone.components[index];
             }
-            var copy = (Object)typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(original, null);
+            var copy = (Object)RuntimeCopy(original);
             copy.NewId();
             copy.name = original.name + "(Clone)";
             return copy;
         }
 
-        private static GameObject CloneTree(GameObject original, Transform parent, Vector3? position, Quaternion? rotation, bool keepLocal)
+        private static GameObject CloneTree(GameObject original, Vector3? position, Quaternion? rotation)
         {
             var map = new Dictionary<Object, Object>();
             var pairs = new List<(Component from, Component to)>();
@@ -34,7 +34,6 @@ namespace UnityEngine
             root.name = original.name + "(Clone)";
             foreach (var (from, to) in pairs) CopyFields(from, to, map);
             var t = root.transform;
-            if (parent != null) t.SetParent(parent, !keepLocal);
             if (position.HasValue) t.position = position.Value;
             if (rotation.HasValue) t.rotation = rotation.Value;
             return root;
@@ -116,8 +115,7 @@ namespace UnityEngine
                 return l;
             }
             if (!Serializable(type)) return value;
-            var copy = type.IsValueType ? value : Activator.CreateInstance(type, true);
-            if (type.IsValueType) copy = RuntimeCopy(value);
+            var copy = type.IsValueType ? RuntimeCopy(value) : Activator.CreateInstance(type, true);
             foreach (var f in SerializedFields(type)) if (!f.IsInitOnly) f.SetValue(copy, Copy(f.GetValue(value), map, depth + 1));
             return copy;
         }
