@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 /// <summary>
-/// The start: plays Unity's part. Boots TitleScene, then reads one command a line from standard input
+/// The start: plays Unity's part. Boots TitleScene (GameScene with --stage N), then reads one command a line from standard input
 /// (wait N, press KEY (down one frame, up the next), hold/release KEY, click NAME, slide NAME VALUE, look; # comments) until the end of input or Application.Quit.
 /// </summary>
 public static class Program
@@ -21,7 +21,7 @@ public static class Program
 
         UnityEngine.Random.InitState(0); // Unity seeds Random at start; a fixed seed makes every run of an input script the same
         GameSetup.Register();
-        Engine.Boot("TitleScene");
+        Engine.Boot(GameSetup.DebugStage > 0 ? "GameScene" : "TitleScene"); // DebugStart runs when Play is pressed in GameScene
 
         string line;
         while (!Engine.Quit && (line = Console.ReadLine()) != null)
