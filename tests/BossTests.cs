@@ -129,4 +129,66 @@ public class BossTests
             RunContext.PrepareStoryRun(0);
         }
     }
+
+    /// <summary>A bare boss object: an emitter of the plain enemy bullet, no anchor.</summary>
+    static BulletEmitter BareBoss(Vector3 position)
+    {
+        Engine.Reset();
+        GameSetup.Register();
+        GameSetup.Camera2D().SetActive(true);
+        var boss = new GameObject("Boss");
+        boss.transform.position = position;
+        var emitter = boss.AddComponent<BulletEmitter>();
+        Engine.SetField(emitter, "bulletPrefab", Prefabs.EnemyBullet);
+        return emitter;
+    }
+
+    static void Run(BulletPattern pattern, BulletEmitter emitter, ref PatternState state, int frames, Action eachFrame = null)
+    {
+        for (int f = 0; f < frames; f++)
+        {
+            Engine.Step();
+            state.phaseElapsed += Time.deltaTime;
+            pattern.Tick(emitter, emitter.transform, null, ref state);
+            eachFrame?.Invoke();
+        }
+    }
+
+    [Fact]
+    public void CrossWeave_OnABossWithoutAnAnchor_SwaysAroundWhereItStarted()
+    {
+        var home = new Vector3(0f, 3f, 0f);
+        BulletEmitter emitter = BareBoss(home);
+        var pattern = ScriptableObject.CreateInstance<EX2_CrossWeaveSurvival>();
+        var state = new PatternState();
+        pattern.ResetState(ref state);
+        Run(pattern, emitter, ref state, 600, () => Assert.InRange(Vector3.Distance(emitter.transform.position, home), 0f, 0.5f));
+    }
+
+    [Fact]
+    public void LogSpell_ResetAfterItsLogsAreOut_KeepsJustThreeLogs()
+    {
+        BulletEmitter emitter = BareBoss(new Vector3(0f, 2f, 0f));
+        var pattern = ScriptableObject.CreateInstance<Stage3_2_SpellPattern>();
+        var state = new PatternState();
+        pattern.ResetState(ref state);
+        int Logs() => GameObject.FindGameObjectsWithTag("Enemy").Length; // the logs are retagged Enemy
+        Run(pattern, emitter, ref state, 5);
+        Assert.Equal(3, Logs());
+        pattern.ResetState(ref state);
+        Run(pattern, emitter, ref state, 5);
+        Assert.Equal(3, Logs());
+    }
+
+    [Fact]
+    public void ObserverField_DimsTheWholeView_WhereverItsCircleIs()
+    {
+        Engine.Reset();
+        var cam = GameSetup.Camera2D();
+        cam.SetActive(true);
+        var field = new GameObject("Field").AddComponent<Stage4ObserverField>();
+        field.Initialize(null, cam.GetComponent<Camera>(), 0f);
+        field.SetCircle(new Vector3(2f, -1f, 0f), 1.5f, 0f);
+        Assert.Equal(Vector2.zero, (Vector2)GameObject.Find("DimOverlay").transform.position); // the view's center
+    }
 }

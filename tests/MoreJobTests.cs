@@ -142,6 +142,21 @@ public class MoreJobTests
     }
 
     [Fact]
+    public void PooledEnemy_ComesBackWithItsFullHp()
+    {
+        PlayerTests.Fresh();
+        var enemy = GameObjectPool.Spawn(Prefabs.EnemyBasic, Vector3.zero, Quaternion.identity).GetComponent<EnemyBase>();
+        enemy.OverrideMaxHp(3);
+        enemy.Damage(3);
+        Assert.False(enemy.gameObject.activeSelf); // back in the pool
+        Assert.Same(enemy, GameObjectPool.Spawn(Prefabs.EnemyBasic, Vector3.zero, Quaternion.identity).GetComponent<EnemyBase>());
+        int score = GameSession.Score;
+        enemy.Damage(1);
+        Assert.True(enemy.gameObject.activeSelf);
+        Assert.Equal(score, GameSession.Score);
+    }
+
+    [Fact]
     public void InspectorBoss_PlaysEachPhaseForItsDuration_ThenStops()
     {
         PlayerTests.Fresh();

@@ -232,15 +232,59 @@ public class StageFlowTests
 
         Click("Btn_Start");
         Click("Btn_Normal");
+        Click("Btn_Start"); // a second start within the fade
+        Click("Btn_Normal");
         Assert.True(StepUntil(() => Scene == "GameScene", 60));
         Assert.True(StageBlackoutInputLock.IsLocked); // dark until the pools are warm
         Assert.True(StepUntil(() => At(1, CheckpointManager.Checkpoint.Waves), 600));
         Assert.False(StageBlackoutInputLock.IsLocked);
+        Engine.Step(30);
+        Assert.Null(GameObject.Find("__TitleToGameFade")); // no black overlay is left behind
 
         SceneManager.LoadScene("TitleScene");
         Engine.Step();
         Click("Btn_Exit");
         Assert.True(Engine.Quit);
+    }
+
+    [Fact]
+    public void CharacterSelect_ADestroyedButtonReference_IsLookedUpByName()
+    {
+        Boot("TitleScene");
+        var go = new GameObject("Overlay", typeof(CanvasGroup));
+        go.SetActive(false);
+        var overlay = go.AddComponent<TitleCharacterSelectOverlay>();
+        var cancel = new GameObject("Btn_Cancel", typeof(Button));
+        cancel.transform.SetParent(go.transform, false);
+        var stale = new GameObject("Stale").AddComponent<Button>();
+        UnityEngine.Object.DestroyImmediate(stale.gameObject); // a reference left to a deleted button
+        Engine.SetField(overlay, "cancelBtn", stale);
+        go.SetActive(true);
+        TitleCharacterSelectOverlay.OpenForStory();
+        Assert.Equal(1f, go.GetComponent<CanvasGroup>().alpha);
+        cancel.GetComponent<Button>().onClick.Invoke();
+        Assert.Equal(0f, go.GetComponent<CanvasGroup>().alpha);
+    }
+
+    [Fact]
+    public void Dialogue_WithoutBubbles_OnePressAdvancesOneLine()
+    {
+        Boot("TitleScene");
+        var go = new GameObject("Dialogue");
+        go.SetActive(false);
+        Engine.SetField(go.AddComponent<TouhouDialogueHud>(), "canvas", go.AddComponent<Canvas>()); // a canvas without bubbles
+        var runner = go.AddComponent<TouhouDialogueRunner>();
+        go.SetActive(true);
+        Assert.True(StageDialogueCsv.TryLoad("Dialogue/Stage1", out var lines));
+        runner.StartCoroutine(runner.RunFromResources("Dialogue/Stage1", "stage1", null));
+        Engine.Step(10);
+        for (int i = 0; i < lines.Count; i++)
+        {
+            Assert.True(DialogueMode.IsActive, "line " + i);
+            Input.SetKey(KeyCode.Z, true); Engine.Step();
+            Input.SetKey(KeyCode.Z, false); Engine.Step(10);
+        }
+        Assert.False(DialogueMode.IsActive);
     }
 
     [Fact]

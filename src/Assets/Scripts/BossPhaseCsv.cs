@@ -156,7 +156,7 @@ public static class BossPhaseCsv
 
         s = s.Trim();
         // 大文字小文字を区別せずに列挙値として解釈する
-        return Enum.TryParse(s, true, out t);
+        return Enum.TryParse(s, true, out t) && Enum.IsDefined(typeof(PhaseType), t);
     }
 
     private static void LogSkip(int lineNo, string colName)

@@ -105,6 +105,8 @@ public class TouhouDialogueRunner : MonoBehaviour
                 var active = hud.GetActiveBubble(l.character);
                 if (active != null)
                     yield return CoBubblePop(active, hud.BubblePopSeconds);
+                else
+                    yield return null;
 
                 yield return WaitAdvance();
             }

@@ -34,6 +34,7 @@ public class EnemyBase : MonoBehaviour
 
     void OnEnable()
     {
+        _hp = maxHp;
         _dead = false;
         _cachedPlayerTransform = null;
         RuntimeRegistry.Register(this);

@@ -6,7 +6,8 @@ public sealed class OptionOpenButton : MonoBehaviour
 {
     private void Awake()
     {
-        var btn = GetComponent<Button>() ?? GetComponentInParent<Button>();
+        var btn = GetComponent<Button>();
+        if (btn == null) btn = GetComponentInParent<Button>();
         if (btn == null)
         {
             Debug.LogWarning("[OptionOpenButton] Button component not found.");

@@ -81,7 +81,7 @@ public class BossSpellHud : MonoBehaviour
         canvasGo.AddComponent<CanvasScaler>();
         canvasGo.AddComponent<GraphicRaycaster>();
 
-        spellNameText = CreateText(
+        if (spellNameText == null) spellNameText = CreateText(
             canvasGo.transform,
             "SpellName",
             anchorMin: new Vector2(1f, 1f),
@@ -89,7 +89,7 @@ public class BossSpellHud : MonoBehaviour
             anchoredPos: new Vector2(-20f, -40f),
             fontSize: 26);
 
-        timerText = CreateText(
+        if (timerText == null) timerText = CreateText(
             canvasGo.transform,
             "Timer",
             anchorMin: new Vector2(1f, 1f),

@@ -211,11 +211,11 @@ public class PlayerController : MonoBehaviour
         if (bombActive)
             return false;
 
-        if (consumeBomb && !GameSession.ConsumeBomb())
-            return false;
-
         var prefab = GetBombBulletPrefabOrFallback();
         if (prefab == null)
+            return false;
+
+        if (consumeBomb && !GameSession.ConsumeBomb())
             return false;
 
         bombActive = true;

@@ -230,7 +230,7 @@ public sealed class Stage4ObserverField : MonoBehaviour
 
         float scaleUp = 1.05f;
         sr.transform.localScale = new Vector3(w * scaleUp, h * scaleUp, 1f);
-        sr.transform.localPosition = Vector3.zero;
+        sr.transform.position = new Vector3((bl.x + tr.x) * 0.5f, (bl.y + tr.y) * 0.5f, zPlane);
     }
 
     private static void EnsureSprites()

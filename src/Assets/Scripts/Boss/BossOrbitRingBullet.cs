@@ -137,7 +137,8 @@ public sealed class BossOrbitRingBullet : MonoBehaviour, IPoolPersistentMonoBeha
     {
         // 瞬間的な速度(放射+接線)の向きを向ける
         Vector2 tangentialDir = new Vector2(-radialDirUnit.y, radialDirUnit.x) * sign;
-        Vector2 worldVelocity = (radialDirUnit * radialSpeed) + (tangentialDir * tangentialSpeed);
+        // 最大半径に達したら放射成分は無い（接線のみ）
+        Vector2 worldVelocity = (radialDirUnit * (radius < maxRadius ? radialSpeed : 0f)) + (tangentialDir * tangentialSpeed);
 
         if (worldVelocity.sqrMagnitude < 0.0001f)
         {

@@ -52,6 +52,10 @@ public sealed class Stage3_2_SpellPattern : BulletPattern
     public override void ResetState(ref PatternState state)
     {
         base.ResetState(ref state);
+        // 前回の丸太を残さない（再開のたびに3本ずつ増えないように）
+        foreach (var r in runtimeByOriginId.Values)
+            foreach (var log in r.logs)
+                if (log != null && log.activeInHierarchy) GameObjectPool.DespawnOrDestroy(log);
         runtimeByOriginId.Clear();
         cachedLogPrefab = null;
     }

@@ -7,12 +7,14 @@ public class EX2_CrossWeaveSurvival : BulletPattern
     public float bulletSpeed = 6.2f;
     public float rotateDegPerShot = 6f;
     private float altTimer;
+    private Vector3? homePosition;
 
     public override void ResetState(ref PatternState state)
     {
         state.cooldown = 0f;
         state.angle = 0f;
         altTimer = 0f;
+        homePosition = null;
     }
 
     public override void Tick(BulletEmitter emitter, Transform origin, Transform player, ref PatternState state)
@@ -20,7 +22,7 @@ public class EX2_CrossWeaveSurvival : BulletPattern
         if (emitter == null || origin == null) return;
 
         var anchor = origin.GetComponent<BossAnchor>();
-        var basePos = anchor != null ? anchor.AnchorPosition : origin.position;
+        var basePos = anchor != null ? anchor.AnchorPosition : (homePosition ??= origin.position);
 
         float t = state.phaseElapsed + origin.GetInstanceID() * 0.01f;
         origin.position = basePos + new Vector3(Mathf.Sin(t * 1.1f) * 0.45f, Mathf.Sin(t * 2.2f) * 0.12f, 0f);

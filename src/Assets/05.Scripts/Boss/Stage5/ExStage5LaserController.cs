@@ -102,6 +102,12 @@ public sealed class ExStage5LaserBeam : MonoBehaviour
         visualsReady = true;
     }
 
+    private void OnDestroy()
+    {
+        // レーザーごとに作ったマテリアルも破棄する
+        if (lr != null) Destroy(lr.sharedMaterial);
+    }
+
     private void Update()
     {
         lifeRem -= Time.deltaTime;

@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-[CreateAssetMenu(menuName = "Boss/Patterns/EX/Extra1_2 Bullet Copy")]
-public sealed class Extra1_2_SpellPattern : BulletPattern, IBossPhaseLifecycle
+[CreateAssetMenu(menuName = "Boss/Patterns/EX/Extra1_3 Bullet Copy")]
+public sealed class Extra1_3_SpellPattern : BulletPattern, IBossPhaseLifecycle
 {
     [Header("Portrait (Resources, no ext)")]
     [SerializeField] private string bossPortraitSpritePath = "Portraits/Bosses/ex1_3_dot";

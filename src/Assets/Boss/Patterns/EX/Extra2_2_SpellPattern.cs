@@ -61,6 +61,7 @@ public sealed class Extra2_2_SpellPattern : BulletPattern
     {
         state.cooldown = -1f;
         state.angle = 0f;
+        startMoveByOriginId.Clear(); // 途中で終わった前回の導入移動の始点を持ち越さない
         ringPhaseTimer = 0f;
         ringVolleysInCurrentGroup = 0;
         ringInBetweenGroupPause = false;

@@ -111,7 +111,7 @@ public static class StagePoolWarmup
     {
         if (!commonWarmed)
         {
-            commonWarmed = true;
+            commonWarmed = refs != null;
             foreach (Entry e in BuildCommonEntries(refs))
                 yield return WarmupEntry(e);
         }
@@ -183,7 +183,7 @@ public static class StagePoolWarmup
 
         if (!commonWarmed)
         {
-            commonWarmed = true;
+            commonWarmed = refs != null;
             foreach (Entry e in BuildCommonEntries(refs))
                 yield return WarmupEntry(e);
         }

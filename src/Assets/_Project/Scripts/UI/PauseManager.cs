@@ -65,10 +65,9 @@ public class PauseManager : MonoBehaviour
             return false;
         }
 
-        var optionRootCanvasGroup =
-            option.GetComponent<CanvasGroup>() ??
-            option.GetComponentInParent<CanvasGroup>() ??
-            option.GetComponentInChildren<CanvasGroup>(true);
+        var optionRootCanvasGroup = option.GetComponent<CanvasGroup>();
+        if (optionRootCanvasGroup == null) optionRootCanvasGroup = option.GetComponentInParent<CanvasGroup>();
+        if (optionRootCanvasGroup == null) optionRootCanvasGroup = option.GetComponentInChildren<CanvasGroup>(true);
         return optionRootCanvasGroup != null && optionRootCanvasGroup.blocksRaycasts;
     }
 

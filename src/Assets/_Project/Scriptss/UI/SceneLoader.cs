@@ -10,6 +10,7 @@ using UnityEngine.UI;
 public class SceneLoader : MonoBehaviour
 {
     private const float FadeSeconds = 0.2f;
+    private bool loadingGame;
 
     public void LoadTitle()
     {
@@ -23,6 +24,8 @@ public class SceneLoader : MonoBehaviour
 
     public void LoadGameWithFadeFromTitle()
     {
+        if (loadingGame) return; // 暗転中の二度押しで暗幕を二枚作らない
+        loadingGame = true;
         StartCoroutine(CoFadeAndLoadGame());
     }
 

@@ -43,11 +43,11 @@ public sealed class TitleCharacterSelectOverlay : MonoBehaviour
         }
 
         // ボタン自動拾い
-        if (aliceBtn is null) aliceBtn = FindButton("Btn_Alice");
-        if (easyBtn is null) easyBtn = FindButton("Btn_Easy");
-        if (normalBtn is null) normalBtn = FindButton("Btn_Normal");
-        if (extraBtn is null) extraBtn = FindButton("Btn_Extra");
-        if (cancelBtn is null) cancelBtn = FindButton("Btn_Cancel");
+        if (aliceBtn == null) aliceBtn = FindButton("Btn_Alice");
+        if (easyBtn == null) easyBtn = FindButton("Btn_Easy");
+        if (normalBtn == null) normalBtn = FindButton("Btn_Normal");
+        if (extraBtn == null) extraBtn = FindButton("Btn_Extra");
+        if (cancelBtn == null) cancelBtn = FindButton("Btn_Cancel");
 
         // 多重登録防止：
         // UI Button側にPersistentリスナーが残っていると二重発火する

@@ -1,7 +1,7 @@
 using System.Reflection;
 using UnityEngine;
 
-[CreateAssetMenu(menuName = "Boss/Patterns/Stage1/NonSpell 2")]
+[CreateAssetMenu(menuName = "Boss/Patterns/Stage1/Spell 2")]
 public class Stage1_2_SpellPattern : BulletPattern
 {
     private static FieldInfo bulletPrefabField;
