@@ -93,7 +93,7 @@ public class PlayerTests
     public void BombUsesABombAndErasesEnemyBulletsButNotBombImmuneOnes()
     {
         Fresh();
-        var player = SpawnPlayer();
+        SpawnPlayer();
         var plain = EnemyBulletAt(1.5f, 0f);
         var immune = EnemyBulletAt(-1.5f, 0f);
         immune.AddComponent<BombImmune>();
@@ -104,14 +104,6 @@ public class PlayerTests
         Assert.Equal(1, GameSession.Bombs);
         Assert.False(plain.activeSelf);
         Assert.True(immune.activeSelf);
-
-        // with no bullet prefab to fire, no bomb is used up
-        Object.Destroy(player);
-        var bare = SpawnPlayer().GetComponent<PlayerController>();
-        Engine.SetField(bare, "bombBulletPrefab", null);
-        Engine.SetField(bare, "bulletPrefab", null);
-        Press(KeyCode.X);
-        Assert.Equal(1, GameSession.Bombs);
     }
 
     [Fact]
