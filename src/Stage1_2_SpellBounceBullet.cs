@@ -39,7 +39,7 @@ public sealed class Stage1_2_SpellBounceBullet : MonoBehaviour, IPoolPersistentM
         if (cam == null) cam = Camera.main;
         transform.position += (Vector3)(dir * speed * Time.deltaTime);
 
-        if (!bounced && IsOutsideViewport(0.0f))
+        if (!bounced && IsOutsideViewport(BounceMargin))
         {
             ScatterBounce();
             return;
@@ -294,12 +294,12 @@ public sealed class Stage1_3_SpellPattern : BulletPattern
             if (root != null) go.transform.SetParent(root.transform, true);
             go.tag = "Enemy";
 
-            EnemyBase hp = go.GetComponent<EnemyBase>();
-            if (hp != null)
+            EnemyBase enemy = go.GetComponent<EnemyBase>();
+            if (enemy != null)
             {
-                hp.OverrideMaxHp(99999999); // 壁が死なないように戦線維持用HP
-                hp.DisableShooting();       // 壁から弾はない
-                hp.moveSpeed = Mathf.Max(0.01f, slimeMoveSpeed); // インスペクタから速度を設定可能
+                enemy.OverrideMaxHp(99999999); // 壁が死なないように戦線維持用HP
+                enemy.DisableShooting();       // 壁から弾はない
+                enemy.moveSpeed = Mathf.Max(0.01f, slimeMoveSpeed); // インスペクタから速度を設定可能
             }
 
             Vector3 basePrefabScale = prefab.transform.localScale;
@@ -367,7 +367,7 @@ public sealed class Stage1_3_SpellPattern : BulletPattern
         // Fire exactly `burst` bullets. This is intentionally small (e.g. 5).
         for (int j = 0; j < burst; j++)
         {
-            float t = burst <= 1 ? 0.5f : (float)j / (float)(burst - 1);
+            float t = burst <= 1 ? 0.5f : (float)j / (burst - 1);
             float ang = Mathf.Lerp(-spread, spread, t) + Random.Range(-jitter, jitter);
             float a = baseAngle + ang;
 

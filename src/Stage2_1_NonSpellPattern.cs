@@ -32,16 +32,16 @@ public class Stage2_1_NonSpellPattern : BulletPattern
         state.cooldown = Mathf.Max(0.01f, interval);
 
         // Shot counter: the spiral advances one step per shot.
-        float c = state.angle;
-        state.angle = c + 1f;
+        float shotIndex = state.angle;
+        state.angle = shotIndex + 1f;
 
         // 左右から相殺しにくい：
         // 右回りは(-右ステップ)、左回りは(+左ステップ)にして、角度展開の向きを分離する。
-        float dirRight = startAngleDeg + c * (-rightStepDegPerShot);
-        float dirLeft = startAngleDeg + c * leftStepDegPerShot;
+        float angleRight = startAngleDeg + shotIndex * (-rightStepDegPerShot);
+        float angleLeft = startAngleDeg + shotIndex * leftStepDegPerShot;
 
-        Vector2 dirR = ((Vector2)(Quaternion.Euler(0f, 0f, dirRight) * (Vector3)Vector2.down)).normalized;
-        Vector2 dirL = ((Vector2)(Quaternion.Euler(0f, 0f, dirLeft) * (Vector3)Vector2.down)).normalized;
+        Vector2 dirR = ((Vector2)(Quaternion.Euler(0f, 0f, angleRight) * (Vector3)Vector2.down)).normalized;
+        Vector2 dirL = ((Vector2)(Quaternion.Euler(0f, 0f, angleLeft) * (Vector3)Vector2.down)).normalized;
 
         // Prevent pool floods when speed is ~0 or negative; guarantee forward motion.
         float spd = Mathf.Max(0.01f, bulletSpeed);

@@ -115,15 +115,15 @@ public sealed class Stage2_1_SpellPattern : BulletPattern
                 EnsureGravityReflectionCache();
                 if (cachedGravityType != null)
                 {
-                    var gsb = go.GetComponent(cachedGravityType) as MonoBehaviour;
-                    if (gsb == null) gsb = go.AddComponent(cachedGravityType) as MonoBehaviour;
-                    if (gsb != null)
+                    var gravityBullet = go.GetComponent(cachedGravityType) as MonoBehaviour;
+                    if (gravityBullet == null) gravityBullet = go.AddComponent(cachedGravityType) as MonoBehaviour;
+                    if (gravityBullet != null)
                     {
-                        gsb.enabled = true;
+                        gravityBullet.enabled = true;
                         if (gravityInitArgs == null) gravityInitArgs = new object[2];
                         gravityInitArgs[0] = v0;
                         gravityInitArgs[1] = gy;
-                        cachedGravityInit?.Invoke(gsb, gravityInitArgs);
+                        cachedGravityInit?.Invoke(gravityBullet, gravityInitArgs);
                     }
                 }
             }
@@ -132,12 +132,11 @@ public sealed class Stage2_1_SpellPattern : BulletPattern
         // ---- Barrage 2
         if (player != null && player.gameObject.activeInHierarchy)
         {
-            float cyc = state.phaseElapsed;
             float period = Mathf.Max(0.01f, barrage2CycleSeconds);
             float window = Mathf.Max(0f, barrage2DurationSeconds);
 
-            float inWindow = Mathf.Repeat(cyc, period);
-            if (inWindow < window)
+            float timeInCycle = Mathf.Repeat(state.phaseElapsed, period);
+            if (timeInCycle < window)
             {
                 state.angle -= Time.deltaTime;
                 if (state.angle <= 0f)

@@ -87,11 +87,10 @@ public class Aim3WayPattern : BulletPattern
         }
 
         Vector2 center = (player.position - origin.position).normalized;
-        Vector2 centerDir = center;
         Vector2 leftDir = (Vector2)(Quaternion.Euler(0, 0, spread) * center).normalized;
         Vector2 rightDir = (Vector2)(Quaternion.Euler(0, 0, -spread) * center).normalized;
 
-        emitter.Fire(origin.position, centerDir, bulletSpeed);
+        emitter.Fire(origin.position, center, bulletSpeed);
         emitter.Fire(origin.position, leftDir, bulletSpeed);
         emitter.Fire(origin.position, rightDir, bulletSpeed);
     }

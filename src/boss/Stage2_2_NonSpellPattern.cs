@@ -35,12 +35,12 @@ public class Stage2_2_NonSpellPattern : BulletPattern
         state.cooldown = Mathf.Max(0.01f, interval);
 
         // 発射カウンタ。初期値は ResetState の angle = 0f。
-        float i = state.angle;
-        state.angle = i + 1f;
+        float shotIndex = state.angle;
+        state.angle = shotIndex + 1f;
 
         // 角度は発射カウンタのみに依存する。
-        float rightDeg = startAngleDeg + i * (-rightStepDegPerShot);
-        float leftDeg = startAngleDeg + i * (leftStepDegPerShot);
+        float rightDeg = startAngleDeg + shotIndex * (-rightStepDegPerShot);
+        float leftDeg = startAngleDeg + shotIndex * (leftStepDegPerShot);
 
         Vector2 rightDir = (Quaternion.Euler(0, 0, rightDeg) * Vector2.down).normalized;
         Vector2 leftDir = (Quaternion.Euler(0, 0, leftDeg) * Vector2.down).normalized;

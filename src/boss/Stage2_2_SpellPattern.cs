@@ -191,8 +191,6 @@ public sealed class Stage2_2_SpellPattern : BulletPattern, IBossPhaseLifecycle
             origin.position = fixedCenter;
         }
 
-        int oid = origin.GetInstanceID();
-
         // Difficulty ramp (by remaining time)
         float remain = Mathf.Max(0f, phaseTimeLimit - state.phaseElapsed);
         float ramp = Mathf.Max(0f, rampAtRemainingSeconds);
@@ -200,14 +198,14 @@ public sealed class Stage2_2_SpellPattern : BulletPattern, IBossPhaseLifecycle
         float angleSpeedMul = (phaseTimeLimit >= ramp && remain <= ramp) ? Mathf.Max(0.01f, rampAngleMultiplier) : 1f;
 
         // Read current rotation angles.
-        rotateDegAByOriginId.TryGetValue(oid, out float curDegA);
-        rotateDegBByOriginId.TryGetValue(oid, out float curDegB);
+        rotateDegAByOriginId.TryGetValue(originId, out float curDegA);
+        rotateDegBByOriginId.TryGetValue(originId, out float curDegB);
 
         curDegA += rotateDegPerSecA * angleSpeedMul * dt * -1f; // 右回転 -> 時計回りで弾幕する
         curDegB += rotateDegPerSecB * dt;
 
-        rotateDegAByOriginId[oid] = curDegA;
-        rotateDegBByOriginId[oid] = curDegB;
+        rotateDegAByOriginId[originId] = curDegA;
+        rotateDegBByOriginId[originId] = curDegB;
 
         // Update timers separately (different intervals).
         state.cooldown -= dt;
@@ -239,7 +237,6 @@ public sealed class Stage2_2_SpellPattern : BulletPattern, IBossPhaseLifecycle
         float speed = Mathf.Max(0.01f, bulletSpeed);
 
         // Keep snake params; randomize per-bullet phase.
-        float amp = snakeAmplitude;
         float freq = Mathf.Max(0f, snakeFrequencyHz);
         float jitter = Mathf.Abs(phaseJitterRad);
 
@@ -273,7 +270,7 @@ public sealed class Stage2_2_SpellPattern : BulletPattern, IBossPhaseLifecycle
                     snakeInitArgs[0] = center;
                     snakeInitArgs[1] = dir;
                     snakeInitArgs[2] = speed;
-                    snakeInitArgs[3] = amp;
+                    snakeInitArgs[3] = snakeAmplitude;
                     snakeInitArgs[4] = freq;
                     snakeInitArgs[5] = phaseRad;
 

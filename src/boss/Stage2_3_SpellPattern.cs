@@ -202,7 +202,7 @@ public sealed class Stage2_3_SpellPattern : BulletPattern
 
         float r0 = Mathf.Max(0f, ringInitialRadius);
         float rMax = Mathf.Max(r0, ringMaxRadius);
-        float rStep = Mathf.Max(0f, ringRadialSpeed);
+        float radialSpeed = Mathf.Max(0f, ringRadialSpeed);
         float tangential = Mathf.Max(0f, ringTangentialSpeed);
 
         float jitter = Mathf.Abs(ringAngleJitterDeg);
@@ -241,7 +241,7 @@ public sealed class Stage2_3_SpellPattern : BulletPattern
             ringInitArgs[1] = r0;
             ringInitArgs[2] = rMax;
             ringInitArgs[3] = initialAngleDeg;
-            ringInitArgs[4] = rStep;
+            ringInitArgs[4] = radialSpeed;
             ringInitArgs[5] = tangential;
             ringInitArgs[6] = ringClockwise;
 

@@ -37,8 +37,7 @@ public sealed class Stage3_1_NonSpellPattern : BulletPattern
         state.cooldown -= Time.deltaTime;
         if (state.cooldown <= 0f)
         {
-            float interval = Mathf.Max(0.02f, rainInterval);
-            state.cooldown = interval;
+            state.cooldown = Mathf.Max(0.02f, rainInterval);
 
             // 左右に広げる（真下を基準に±角度だけ回す）
             Vector2 dir = Vector2.down;

@@ -104,9 +104,7 @@ public class Bullet : MonoBehaviour
             return;
         }
 
-        bool damageBlocked = BossGuardFeedback.IsDamageBlocked(bossHealth, isBomb);
-
-        if (damageBlocked)
+        if (BossGuardFeedback.IsDamageBlocked(bossHealth, isBomb))
         {
             BossGuardFeedback.TryPlayGuard(bossHealth, isBomb);
             return;

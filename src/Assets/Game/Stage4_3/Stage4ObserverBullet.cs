@@ -93,10 +93,9 @@ public sealed class Stage4ObserverBullet : MonoBehaviour, IPoolPersistentMonoBeh
 
     private void ApplyRotation()
     {
-        Vector2 d = dir;
-        if (d.sqrMagnitude < 0.0001f) return;
+        if (dir.sqrMagnitude < 0.0001f) return;
 
-        float angle = Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg - 90f + rotationOffsetDeg;
+        float angle = Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg - 90f + rotationOffsetDeg;
         transform.rotation = Quaternion.Euler(0f, 0f, angle);
     }
 

@@ -295,8 +295,8 @@ public sealed class Stage4ObserverField : MonoBehaviour
         float cy = (s - 1) * 0.5f;
         float r = Mathf.Min(cx, cy) * 0.98f;
 
-        float inner = Mathf.Max(1f, r * Mathf.Clamp01(thickness01));
-        float thickness = inner * 0.5f;
+        float ringThicknessPx = Mathf.Max(1f, r * Mathf.Clamp01(thickness01));
+        float halfThicknessPx = ringThicknessPx * 0.5f;
 
         float soft = 1.5f;
 
@@ -316,7 +316,7 @@ public sealed class Stage4ObserverField : MonoBehaviour
                 else
                 {
                     float band = Mathf.Abs(d - r);
-                    alpha = 1f - Mathf.Clamp01((band - thickness) / soft);
+                    alpha = 1f - Mathf.Clamp01((band - halfThicknessPx) / soft);
                 }
 
                 tex.SetPixel(x, y, new Color(1f, 1f, 1f, alpha));

@@ -42,8 +42,7 @@ public sealed class Extra3_1_SpellPattern : BulletPattern
         state.cooldown -= Time.deltaTime;
         if (state.cooldown <= 0f)
         {
-            float safeInterval = Mathf.Max(0.02f, rainInterval);
-            state.cooldown = safeInterval;
+            state.cooldown = Mathf.Max(0.02f, rainInterval);
             float half_spread = rainSpreadDeg * 0.5f;
             Emit(emitter, origin.position, Vector2.down, half_spread, rainSpeed);
             Emit(emitter, origin.position, Vector2.down, rainSpreadDeg, rainSpeed);
@@ -304,8 +303,8 @@ public sealed class Extra3_2_SpellPattern : BulletPattern, IBossPhaseLifecycle
         for (int i = 0; i < 24; i++)
         {
             float ang = UnityEngine.Random.Range(0f, 360f) * Mathf.Deg2Rad;
-            float rr = Mathf.Sqrt(UnityEngine.Random.value) * step;
-            Vector3 candidate = anchor + new Vector3(Mathf.Cos(ang) * rr, Mathf.Sin(ang) * rr, 0f);
+            float dist = Mathf.Sqrt(UnityEngine.Random.value) * step;
+            Vector3 candidate = anchor + new Vector3(Mathf.Cos(ang) * dist, Mathf.Sin(ang) * dist, 0f);
             candidate.z = zPlane;
             Vector3 vp = r.cam.WorldToViewportPoint(candidate);
             if (vp.z < 0f) continue;
@@ -345,7 +344,7 @@ public sealed class Extra3_2_SpellPattern : BulletPattern, IBossPhaseLifecycle
         for (int i = 0; i < n; i++)
         {
             float deg = UnityEngine.Random.Range(0f, 360f);
-            Vector2 dir = (Vector2)(Quaternion.Euler(0f, 0f, deg) * (Vector3)Vector2.up).normalized;
+            Vector2 dir = (Vector2)(Quaternion.Euler(0f, 0f, deg) * Vector3.up).normalized;
             emitter.Fire(p, dir, speed);
         }
     }
@@ -531,10 +530,9 @@ public sealed class Extra4_1_SpellPattern : BulletPattern
         if (dt <= 0f) return;
 
         float r = Mathf.Max(0f, orbitRadius);
-        float omegaDeg = orbitDegPerSecond;
 
         float phase = origin.GetInstanceID() * 0.01f;
-        float rotDeg = (Time.time + phase) * omegaDeg;
+        float rotDeg = (Time.time + phase) * orbitDegPerSecond;
         float aRad = rotDeg * Mathf.Deg2Rad;
         float aRad2 = (180f - rotDeg) * Mathf.Deg2Rad;
 
@@ -562,7 +560,7 @@ public sealed class Extra4_1_SpellPattern : BulletPattern
 
     private static void FireOne(BulletEmitter emitter, Vector3 pos, float angleDeg, float speed)
     {
-        Vector2 d = (Vector2)(Quaternion.Euler(0f, 0f, angleDeg) * (Vector3)Vector2.up).normalized;
+        Vector2 d = (Vector2)(Quaternion.Euler(0f, 0f, angleDeg) * Vector3.up).normalized;
         emitter.Fire(pos, d, speed);
     }
 

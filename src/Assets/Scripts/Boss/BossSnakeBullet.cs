@@ -107,10 +107,9 @@ public sealed class BossSnakeBullet : MonoBehaviour, IPoolPersistentMonoBehaviou
         float forwardOffset = forwardSpeed * t;
         float sideOffset = amplitude * Mathf.Sin((omega * t) + phase);
 
-        Vector3 pos = startPos
+        transform.position = startPos
             + ((Vector3)(forwardDir * forwardOffset))
             + ((Vector3)(sideDir * sideOffset));
-        transform.position = pos;
 
         // 位置の時間微分を速度ベクトルとして使い、軌道の接線方向を向かせる
         //   v = forwardSpeed*fwd + (amplitude * omega * cos(omega*t + phase)) * side
@@ -126,8 +125,8 @@ public sealed class BossSnakeBullet : MonoBehaviour, IPoolPersistentMonoBehaviou
 
     private Vector2 InstantVelocity(float time)
     {
-        float accelSide = amplitude * omega * Mathf.Cos((omega * time) + phase);
-        return (forwardDir * forwardSpeed) + (sideDir * accelSide);
+        float sideVelocity = amplitude * omega * Mathf.Cos((omega * time) + phase);
+        return (forwardDir * forwardSpeed) + (sideDir * sideVelocity);
     }
 
     private bool IsOutOfScreen()

@@ -262,8 +262,7 @@ public sealed class Extra4_2_SpellPattern : BulletPattern
         float step = Mathf.Max(0f, vStepVp);
         float vyHead = yStartVp + (bolts - 1) * step;
         Vector3 headWp = cam.ViewportToWorldPoint(new Vector3(vx, vyHead, zDist));
-        float passVy = lightningMarkerPassViewportY;
-        Vector3 passWp = cam.ViewportToWorldPoint(new Vector3(vx, passVy, zDist));
+        Vector3 passWp = cam.ViewportToWorldPoint(new Vector3(vx, lightningMarkerPassViewportY, zDist));
         float sp = Mathf.Max(0.01f, bulletSpeed);
         float dy = headWp.y - passWp.y;
         float fudge = Mathf.Max(0f, lightningMarkerHoldFudgeSeconds);

@@ -157,7 +157,6 @@ public sealed class Extra5_1_SpellPattern : BulletPattern, IBossPhaseLifecycle
                 continue;
             }
 
-            float startDeg = deg;
             GameObject go = GameObjectPool.Spawn(cachedRingPrefab, center, Quaternion.identity);
             if (go == null)
             {
@@ -179,7 +178,7 @@ public sealed class Extra5_1_SpellPattern : BulletPattern, IBossPhaseLifecycle
             }
 
             spiral.enabled = true;
-            spiral.Initialize(center, r0, startDeg, rs, ts, clockwise);
+            spiral.Initialize(center, r0, deg, rs, ts, clockwise);
         }
     }
 

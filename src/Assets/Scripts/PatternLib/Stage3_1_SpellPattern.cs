@@ -147,8 +147,8 @@ public sealed class Stage3_1_SpellPattern : BulletPattern
                 }
 
                 float dx = pos.x - playerPos.x;
-                float dyp = pos.y - playerPos.y;
-                if (dx * dx + dyp * dyp >= excludeR2)
+                float dy = pos.y - playerPos.y;
+                if (dx * dx + dy * dy >= excludeR2)
                 {
                     ok = true;
                     break;

@@ -45,8 +45,7 @@ public sealed class Stage3_2_NonSpellPattern : BulletPattern
         state.cooldown -= Time.deltaTime;
         if (state.cooldown <= 0f)
         {
-            float interval = Mathf.Max(0.02f, rainInterval);
-            state.cooldown = interval;
+            state.cooldown = Mathf.Max(0.02f, rainInterval);
 
             Emit(emitter, origin.position, Vector2.down, 0f, rainSpeed);
             Emit(emitter, origin.position, Vector2.down, +rainSpreadDeg, rainSpeed);

@@ -35,8 +35,7 @@ public class EX1_RainCurtain : BulletPattern
         state.cooldown -= Time.deltaTime;
         if (state.cooldown <= 0f)
         {
-            float iv = Mathf.Max(0.02f, rainInterval);
-            state.cooldown = iv;
+            state.cooldown = Mathf.Max(0.02f, rainInterval);
 
             // 縦線1 + 少しブレた斜め2本
             Emit(emitter, origin.position, Vector2.down, 0f, rainSpeed);

@@ -13,14 +13,14 @@ public class EX2_LockingSpears : BulletPattern
     public float aimSpeed = 8.0f;
 
     private float aimTimer;
-    private float spiralTimer;
+    private float aimFlipTimer;
 
     public override void ResetState(ref PatternState state)
     {
         state.cooldown = 0f;
         state.angle = 0f;
         aimTimer = 0f;
-        spiralTimer = 0f;
+        aimFlipTimer = 0f;
     }
 
     public override void Tick(BulletEmitter emitter, Transform origin, Transform player, ref PatternState state)
@@ -53,8 +53,8 @@ public class EX2_LockingSpears : BulletPattern
                 var toPlayer = (Vector2)(player.position - origin.position).normalized;
 
                 // 発射ごとに扇の向きを左右へ振って、“壁（視界の分断）”の位置を変える
-                spiralTimer += aimInterval;
-                float flip = (Mathf.FloorToInt(spiralTimer / aimInterval) % 2 == 0) ? 8f : -8f;
+                aimFlipTimer += aimInterval;
+                float flip = (Mathf.FloorToInt(aimFlipTimer / aimInterval) % 2 == 0) ? 8f : -8f;
                 toPlayer = (Vector2)(Quaternion.Euler(0f, 0f, flip) * toPlayer).normalized;
 
                 float start = -aimSpreadDeg * 0.5f;
@@ -64,7 +64,7 @@ public class EX2_LockingSpears : BulletPattern
                 {
                     float deg = start + step * i;
                     var rot = Quaternion.Euler(0f, 0f, deg);
-                    var d = (Vector2)(rot * (Vector3)toPlayer).normalized;
+                    var d = (Vector2)(rot * toPlayer).normalized;
 
                     emitter.Fire(origin.position, d, aimSpeed);
                 }

@@ -128,8 +128,8 @@ public sealed class ExStage5TwinBossRig : MonoBehaviour
 
     private void HideRootBossDotSprite()
     {
-        var rs = GetComponent<SpriteRenderer>();
-        if (rs != null) rs.enabled = false;
+        var rootSr = GetComponent<SpriteRenderer>();
+        if (rootSr != null) rootSr.enabled = false;
     }
 
     private void ApplyBaselineLocalPositions()
@@ -179,12 +179,12 @@ public sealed class ExStage5TwinBossRig : MonoBehaviour
         {
             Vector3 sHome = new Vector3(sakuraLocalPos.x, sakuraLocalPos.y, 0f);
             Vector3 yHome = new Vector3(yukinoLocalPos.x, yukinoLocalPos.y, 0f);
-            float a = Mathf.Max(0.1f, withdrawLocalY);
+            float rise = Mathf.Max(0.1f, withdrawLocalY);
             float fall = Mathf.Max(0.1f, enterFromAboveLocalY);
 
             if (sakuraRoot != null && sakuraRoot.activeSelf)
             {
-                Vector3 sUp = sHome + Vector3.up * a;
+                Vector3 sUp = sHome + Vector3.up * rise;
                 float dur = Mathf.Max(0.05f, withdrawSeconds);
                 float el = 0f;
                 while (el < dur)

@@ -203,7 +203,7 @@ public sealed class Stage4_1_SpellPattern : BulletPattern, IBossPhaseLifecycle
         for (int i = 0; i < count; i++)
         {
             float ang = Random.Range(0f, 360f);
-            Vector2 dir = (Vector2)(Quaternion.Euler(0f, 0f, ang) * Vector3.up).normalized;
+            Vector2 dir = (Quaternion.Euler(0f, 0f, ang) * Vector3.up).normalized;
             var b = emitter.FireBullet(bossPos, dir, speed);
             if (b == null) continue;
 

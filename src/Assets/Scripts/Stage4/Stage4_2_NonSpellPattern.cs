@@ -39,18 +39,17 @@ public sealed class Stage4_2_NonSpellPattern : BulletPattern
         if (dt <= 0f) return;
 
         float R = Mathf.Max(0f, orbitRadius);
-        float degPerSec = orbitDegPerSecond;
         float seed = origin.GetInstanceID() * 0.01f;
 
-        float degB = (Time.time + seed) * degPerSec;
-        float radB = degB * Mathf.Deg2Rad;
+        float degP = (Time.time + seed) * orbitDegPerSecond;
+        float radP = degP * Mathf.Deg2Rad;
 
         // p側とm側で回転を反対方向にする（ずらすのではなく「回転が逆」）
-        float degM = (180f - degB);
+        float degM = (180f - degP);
         float radM = degM * Mathf.Deg2Rad;
 
         Vector3 bossPos = origin.position;
-        Vector3 posP = bossPos + new Vector3(Mathf.Cos(radB), Mathf.Sin(radB), 0f) * R;
+        Vector3 posP = bossPos + new Vector3(Mathf.Cos(radP), Mathf.Sin(radP), 0f) * R;
         Vector3 posM = bossPos + new Vector3(Mathf.Cos(radM), Mathf.Sin(radM), 0f) * R;
 
         // visual gizmo data（Boss固定中の可視化用）
@@ -73,7 +72,7 @@ public sealed class Stage4_2_NonSpellPattern : BulletPattern
 
     private static void FireOne(BulletEmitter emitter, Vector3 pos, float angleDeg, float speed)
     {
-        Vector2 dir = (Vector2)(Quaternion.Euler(0f, 0f, angleDeg) * Vector3.up).normalized;
+        Vector2 dir = (Quaternion.Euler(0f, 0f, angleDeg) * Vector3.up).normalized;
         emitter.Fire(pos, dir, speed);
     }
 

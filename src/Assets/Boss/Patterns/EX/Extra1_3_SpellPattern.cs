@@ -147,7 +147,6 @@ public sealed class Extra1_3_SpellPattern : BulletPattern, IBossPhaseLifecycle
 
         float minTopY = 0.67f;
         float clampedYMin = Mathf.Max(minTopY, yMin);
-        float clampedYMax = yMax;
 
         float viewZ = zPlane - r.cam.transform.position.z;
         float step = Mathf.Max(0.01f, moveStepRadius);
@@ -165,14 +164,14 @@ public sealed class Extra1_3_SpellPattern : BulletPattern, IBossPhaseLifecycle
             Vector3 viewport = r.cam.WorldToViewportPoint(candidate);
             if (viewport.z < 0f) continue;
             if (viewport.x < xMin || viewport.x > xMax) continue;
-            if (viewport.y < clampedYMin || viewport.y > clampedYMax) continue;
+            if (viewport.y < clampedYMin || viewport.y > yMax) continue;
 
             return candidate;
         }
 
         Vector3 vp = r.cam.WorldToViewportPoint(around);
         vp.x = Mathf.Clamp(vp.x, xMin, xMax);
-        vp.y = Mathf.Clamp(vp.y, clampedYMin, clampedYMax);
+        vp.y = Mathf.Clamp(vp.y, clampedYMin, yMax);
         Vector3 clamped = r.cam.ViewportToWorldPoint(new Vector3(vp.x, vp.y, viewZ));
         clamped.z = zPlane;
         return clamped;
@@ -234,8 +233,7 @@ public sealed class Extra1_3_SpellPattern : BulletPattern, IBossPhaseLifecycle
 
         r.bombCd = Mathf.Max(0.01f, bombIntervalSeconds);
 
-        float deg = r.bombAngleDeg;
-        Vector2 dir = (Vector2)(Quaternion.Euler(0f, 0f, deg) * Vector3.up).normalized;
+        Vector2 dir = (Vector2)(Quaternion.Euler(0f, 0f, r.bombAngleDeg) * Vector3.up).normalized;
         Vector2 opp = -dir;
 
         float spd = Mathf.Max(0.01f, bomBulletSpeed);
@@ -243,8 +241,7 @@ public sealed class Extra1_3_SpellPattern : BulletPattern, IBossPhaseLifecycle
         SpawnEnemyBullet(r.bomPrefab, from, dir, spd);
         SpawnEnemyBullet(r.bomPrefab, from, opp, spd);
 
-        float step = bombAngleStepDeg;
-        r.bombAngleDeg += step;
+        r.bombAngleDeg += bombAngleStepDeg;
         if (r.bombAngleDeg >= 360f || r.bombAngleDeg <= -360f)
             r.bombAngleDeg %= 360f;
     }

@@ -166,9 +166,9 @@ public sealed class Extra2_2_SpellPattern : BulletPattern
         }
         else if (ringPhaseTimer <= 0f)
         {
-            float nextCenter = signedHoleSpeedDegPerSec * gapRotationCycleSeconds;
-            holeCenterDeg += nextCenter;
-            float traveled = Mathf.Abs(nextCenter);
+            float holeAdvanceDeg = signedHoleSpeedDegPerSec * gapRotationCycleSeconds;
+            holeCenterDeg += holeAdvanceDeg;
+            float traveled = Mathf.Abs(holeAdvanceDeg);
             if (traveled > 0f)
             {
                 lapTravelAccumDeg += traveled;

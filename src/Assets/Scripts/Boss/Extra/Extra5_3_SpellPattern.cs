@@ -384,7 +384,6 @@ public sealed class Extra5_3_SpellPattern : BulletPattern, IBossPhaseLifecycle
         }
 
         float topMinY = Mathf.Max(0.67f, minY);
-        float topMaxY = maxY;
         float depthFromCamera = zPlane - r.cam.transform.position.z;
         float stepRadius = Mathf.Max(0.01f, yukinoMoveStepRadius);
         Vector3 aroundPoint = aroundWorld;
@@ -392,8 +391,8 @@ public sealed class Extra5_3_SpellPattern : BulletPattern, IBossPhaseLifecycle
         for (int attempt = 0; attempt < 24; attempt++)
         {
             float ang = Random.Range(0f, 360f) * Mathf.Deg2Rad;
-            float rad = Mathf.Sqrt(Random.value) * stepRadius;
-            Vector3 candidateWorld = aroundPoint + new Vector3(Mathf.Cos(ang) * rad, Mathf.Sin(ang) * rad, 0f);
+            float dist = Mathf.Sqrt(Random.value) * stepRadius;
+            Vector3 candidateWorld = aroundPoint + new Vector3(Mathf.Cos(ang) * dist, Mathf.Sin(ang) * dist, 0f);
             candidateWorld.z = zPlane;
             Vector3 vp = r.cam.WorldToViewportPoint(candidateWorld);
             if (vp.z < 0f)
@@ -401,7 +400,7 @@ public sealed class Extra5_3_SpellPattern : BulletPattern, IBossPhaseLifecycle
                 continue;
             }
 
-            if (vp.x >= minX && vp.x <= maxX && vp.y >= topMinY && vp.y <= topMaxY)
+            if (vp.x >= minX && vp.x <= maxX && vp.y >= topMinY && vp.y <= maxY)
             {
                 return candidateWorld;
             }
@@ -409,7 +408,7 @@ public sealed class Extra5_3_SpellPattern : BulletPattern, IBossPhaseLifecycle
 
         Vector3 fallbackVp = r.cam.WorldToViewportPoint(aroundPoint);
         fallbackVp.x = Mathf.Clamp(fallbackVp.x, minX, maxX);
-        fallbackVp.y = Mathf.Clamp(fallbackVp.y, topMinY, topMaxY);
+        fallbackVp.y = Mathf.Clamp(fallbackVp.y, topMinY, maxY);
         Vector3 fallbackWorld = r.cam.ViewportToWorldPoint(new Vector3(fallbackVp.x, fallbackVp.y, depthFromCamera));
         fallbackWorld.z = zPlane;
         return fallbackWorld;

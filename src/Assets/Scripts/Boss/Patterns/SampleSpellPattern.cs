@@ -36,11 +36,11 @@ public class SampleSpellPattern : BulletPattern
         state.cooldown -= Time.deltaTime;
         if (state.cooldown <= 0f)
         {
-            float sip = Mathf.Max(0.01f, spiralInterval);
-            state.cooldown = sip;
+            float interval = Mathf.Max(0.01f, spiralInterval);
+            state.cooldown = interval;
 
             // ✅ 回転して撃つ（らせん風）
-            state.angle += rotateSpeedDegPerSec * sip;
+            state.angle += rotateSpeedDegPerSec * interval;
 
             Vector2 dir = (Quaternion.Euler(0, 0, state.angle) * Vector2.down).normalized;
             emitter.Fire(origin.position, dir, spiralSpeed);

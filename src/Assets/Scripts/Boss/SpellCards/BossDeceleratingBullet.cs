@@ -57,8 +57,7 @@ public sealed class BossDeceleratingBullet : MonoBehaviour, IPoolPersistentMonoB
         // 減速量を計算して速度を減らしつつ移動
         if (decayPerSecond > 0f && speed > minSpeed)
         {
-            float r = decayPerSecond;
-            speed = speed * Mathf.Exp(-r * dt);
+            speed = speed * Mathf.Exp(-decayPerSecond * dt);
             if (speed < minSpeed) speed = minSpeed;
         }
         else if (speed < minSpeed)

@@ -62,8 +62,8 @@ public class BossSpellCardController : MonoBehaviour
     private float timeLimit = 0f;
     private bool isSpell = false;
     private int spellBaseScore = 0;
-    /// <summary>SE: timer_tickos — 表示丸め秒 1〜10 で 1 秒刻みに 1 回。</summary>
-    private int timeOutTickRemCeil = -1;
+    /// <summary>SE: time_out — 表示丸め秒 1〜10 で 1 秒刻みに 1 回。</summary>
+    private int lastTimeOutTickSecond = -1;
 
     private bool invincible = false;
     private bool captureNoMiss = false;
@@ -229,24 +229,24 @@ public class BossSpellCardController : MonoBehaviour
         int ceilSec = Mathf.CeilToInt(timeLeft + 1e-6f);
         if (ceilSec > 10)
         {
-            timeOutTickRemCeil = -1;
+            lastTimeOutTickSecond = -1;
             return;
         }
 
         if (ceilSec < 1)
             return;
 
-        if (timeOutTickRemCeil < 0)
+        if (lastTimeOutTickSecond < 0)
         {
             SfxRuntime.PlayTimeOut();
-            timeOutTickRemCeil = ceilSec;
+            lastTimeOutTickSecond = ceilSec;
             return;
         }
 
-        if (ceilSec < timeOutTickRemCeil)
+        if (ceilSec < lastTimeOutTickSecond)
         {
             SfxRuntime.PlayTimeOut();
-            timeOutTickRemCeil = ceilSec;
+            lastTimeOutTickSecond = ceilSec;
         }
     }
 
@@ -351,7 +351,7 @@ public class BossSpellCardController : MonoBehaviour
         }
 
         // スペルUI
-        timeOutTickRemCeil = -1;
+        lastTimeOutTickSecond = -1;
         if (isSpell)
         {
             timeLimit = Mathf.Max(0f, row.timeLimit);
@@ -435,16 +435,13 @@ public class BossSpellCardController : MonoBehaviour
             float limit = Mathf.Max(0.0001f, timeLimit);
             float leftSec = Mathf.Clamp(timeLeft, 0f, limit);
             // 残り時間の割合に応じた加算分
-            int half = Mathf.RoundToInt(baseScore * (leftSec / limit));
-            int bonus = baseScore + half;
+            int timeBonus = Mathf.RoundToInt(baseScore * (leftSec / limit));
+            int bonus = baseScore + timeBonus;
 
             // 条件（仕様通り）
             bool durabilitySuccess = endedByHpZero && !invincible;
             bool survivalSuccess = !endedByHpZero && invincible && timeLeft <= 0f;
-            bool noMiss = captureNoMiss;
-            bool noBomb = captureNoBomb;
-            bool noSkill = captureNoSkill;
-            if ((durabilitySuccess || survivalSuccess) && noMiss && noBomb && noSkill)
+            if ((durabilitySuccess || survivalSuccess) && captureNoMiss && captureNoBomb && captureNoSkill)
             {
                 bonus += baseScore; // ノーミス・ノーボム・ノースキルで基本点を追加
             }
@@ -488,10 +485,10 @@ public class BossSpellCardController : MonoBehaviour
             return;
         }
 
-        ParameterInfo[] p = hook.GetParameters();
-        if (p.Length == 2
-            && p[0].ParameterType == typeof(BossSpellCardController)
-            && p[1].ParameterType == typeof(BossPhaseCsv.PhaseRow))
+        ParameterInfo[] parameters = hook.GetParameters();
+        if (parameters.Length == 2
+            && parameters[0].ParameterType == typeof(BossSpellCardController)
+            && parameters[1].ParameterType == typeof(BossPhaseCsv.PhaseRow))
         {
             hook.Invoke(currentPattern, new object[] { this, row });
         }
@@ -642,8 +639,7 @@ public class BossSpellCardController : MonoBehaviour
 
     private void SetSurvivalBlockVisible(bool visible)
     {
-        BossHpBarUI ui = GetHpBarUi();
-        ui?.SetSurvivalBlockVisible(visible);
+        GetHpBarUi()?.SetSurvivalBlockVisible(visible);
     }
 
     private IEnumerator CoEndStartInvincible(int token, float seconds, bool phaseInvincible)

@@ -28,7 +28,7 @@ public sealed class ExStage5LaserBeam : MonoBehaviour
         lr.endWidth = widthWorld;
 
         float len = Vector2.Distance(start, end);
-        Vector2 d = (Vector2)(end - start);
+        Vector2 d = end - start;
         if (d.sqrMagnitude < 1e-6f)
         {
             d = Vector2.right;

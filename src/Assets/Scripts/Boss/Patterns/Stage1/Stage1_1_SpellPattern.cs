@@ -40,8 +40,7 @@ public class Stage1_1_SpellPattern : BulletPattern
         state.cooldown -= Time.deltaTime;
         if (state.cooldown <= 0f)
         {
-            float interval = Mathf.Max(0.01f, randomBurstInterval);
-            state.cooldown = interval;
+            state.cooldown = Mathf.Max(0.01f, randomBurstInterval);
 
             int count = Mathf.Clamp(randomBurstCount, 0, 200);
             float speed = Mathf.Max(0.01f, randomBulletSpeed);

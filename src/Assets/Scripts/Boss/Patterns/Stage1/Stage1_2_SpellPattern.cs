@@ -145,13 +145,13 @@ public class Stage1_2_SpellPattern : BulletPattern
         bullet.enabled = false;
 
         var go = bullet.gameObject;
-        var stage2 = go.GetComponent<Stage1_2_SpellBounceBullet>();
-        if (stage2 == null)
+        var bounce = go.GetComponent<Stage1_2_SpellBounceBullet>();
+        if (bounce == null)
         {
-            stage2 = go.AddComponent<Stage1_2_SpellBounceBullet>();
+            bounce = go.AddComponent<Stage1_2_SpellBounceBullet>();
         }
 
-        stage2.enabled = true;
-        stage2.Initialize(initialDir, initialSpeed);
+        bounce.enabled = true;
+        bounce.Initialize(initialDir, initialSpeed);
     }
 }

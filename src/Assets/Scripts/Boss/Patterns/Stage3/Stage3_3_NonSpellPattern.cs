@@ -44,8 +44,7 @@ public sealed class Stage3_3_NonSpellPattern : BulletPattern
         state.cooldown -= Time.deltaTime;
         if (state.cooldown <= 0f)
         {
-            float interval = Mathf.Max(0.02f, rainInterval);
-            state.cooldown = interval;
+            state.cooldown = Mathf.Max(0.02f, rainInterval);
 
             float half = rainSpreadDeg * 0.5f;
             Emit(emitter, origin.position, Vector2.down, +half,              rainSpeed);
@@ -74,7 +73,7 @@ public sealed class Stage3_3_NonSpellPattern : BulletPattern
 
     static void Emit(BulletEmitter emitter, Vector3 pos, Vector2 dir, float deg, float speed)
     {
-        Vector2 d = (Vector2)(Quaternion.Euler(0f, 0f, deg) * (Vector3)dir).normalized;
+        Vector2 d = (Quaternion.Euler(0f, 0f, deg) * dir).normalized;
         emitter.Fire(pos, d, speed);
     }
 }

@@ -109,7 +109,7 @@ public sealed class Stage3_3_SpellPattern : BulletPattern
                     rt.dashSpeed + Mathf.Max(0f, dashAcceleration) * dt
                 );
 
-                Vector3 step = (Vector3)(rt.dashDir * (rt.dashSpeed * dt));
+                Vector3 step = rt.dashDir * (rt.dashSpeed * dt);
                 origin.position += step;
 
                 if (IsOutsideViewport(origin.position))
@@ -140,8 +140,7 @@ public sealed class Stage3_3_SpellPattern : BulletPattern
         float r = Mathf.Max(0f, bulletSpawnRadius);
         Vector2 p = Random.insideUnitCircle * r;
         Vector3 pos = bossPos + new Vector3(p.x, p.y, 0f);
-        float sp = Mathf.Max(0f, bulletSpeed);
-        emitter.Fire(pos, Vector2.down, sp);
+        emitter.Fire(pos, Vector2.down, Mathf.Max(0f, bulletSpeed));
     }
 
     bool IsOutsideViewport(Vector3 worldPos)

@@ -64,8 +64,8 @@ public sealed class Stage3_4_SpellPattern : BulletPattern
             return;
         }
 
-        float iv = Mathf.Max(0.001f, interval);
-        float sp = Mathf.Max(0.01f, bulletSpeed);
+        float clampedInterval = Mathf.Max(0.001f, interval);
+        float speed = Mathf.Max(0.01f, bulletSpeed);
 
         float dt = Time.deltaTime;
         state.cooldown -= dt;
@@ -73,14 +73,14 @@ public sealed class Stage3_4_SpellPattern : BulletPattern
         int guard = 0;
         while (state.cooldown <= 0f && guard < 50)
         {
-            state.cooldown += iv;
+            state.cooldown += clampedInterval;
             guard++;
 
-            float a0 = Random.Range(0f, 360f);
-            float a1 = a0 + 180f;
+            float angle = Random.Range(0f, 360f);
+            float oppositeAngle = angle + 180f;
 
-            FireOne(origin.position, a0, sp);
-            FireOne(origin.position, a1, sp);
+            FireOne(origin.position, angle, speed);
+            FireOne(origin.position, oppositeAngle, speed);
         }
     }
 
@@ -100,7 +100,7 @@ public sealed class Stage3_4_SpellPattern : BulletPattern
     {
         if (cachedPrefab == null) return;
 
-        Vector2 dir = (Vector2)(Quaternion.Euler(0f, 0f, angleDeg) * (Vector3)Vector2.up).normalized;
+        Vector2 dir = (Quaternion.Euler(0f, 0f, angleDeg) * Vector2.up).normalized;
 
         // Manual pooling: use GameObjectPool directly
         GameObject go = GameObjectPool.Spawn(cachedPrefab, pos, Quaternion.identity);

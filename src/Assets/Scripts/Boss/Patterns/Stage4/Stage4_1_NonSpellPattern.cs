@@ -38,10 +38,9 @@ public sealed class Stage4_1_NonSpellPattern : BulletPattern
         if (dt <= 0f) return;
 
         float orbitR = Mathf.Max(0f, orbitRadius);
-        float orbitDeg = orbitDegPerSecond;
 
         float orbitOffset = origin.GetInstanceID() * 0.01f;
-        float baseA = (Time.time + orbitOffset) * orbitDeg;
+        float baseA = (Time.time + orbitOffset) * orbitDegPerSecond;
         float a0 = baseA * Mathf.Deg2Rad;
         float a1 = (180f - baseA) * Mathf.Deg2Rad;
 
@@ -58,20 +57,20 @@ public sealed class Stage4_1_NonSpellPattern : BulletPattern
 
         state.cooldown = Mathf.Max(0.01f, fireInterval);
 
-        float sp = Mathf.Max(0.01f, bulletSpeed);
+        float speed = Mathf.Max(0.01f, bulletSpeed);
         float step = Mathf.Abs(angleStepDeg);
 
-        float p = state.angle;
+        float baseAngle = state.angle;
 
-        FireOne(emitter, p0, p, sp);
-        FireOne(emitter, p1, -p, sp);
+        FireOne(emitter, p0, baseAngle, speed);
+        FireOne(emitter, p1, -baseAngle, speed);
 
-        state.angle = NormalizeDeg(p + step);
+        state.angle = NormalizeDeg(baseAngle + step);
     }
 
     static void FireOne(BulletEmitter emitter, Vector3 pos, float angleDeg, float speed)
     {
-        Vector2 dir = (Vector2)(Quaternion.Euler(0f, 0f, angleDeg) * (Vector3)Vector2.up).normalized;
+        Vector2 dir = (Quaternion.Euler(0f, 0f, angleDeg) * Vector2.up).normalized;
         emitter.Fire(pos, dir, speed);
     }
 

@@ -192,7 +192,7 @@ public sealed class Stage4_2_SpellPattern : BulletPattern, IBossPhaseLifecycle
                     float pullPlayer = Mathf.Max(0f, playerPullSpeed);
                     float offscreenInterval = offscreenSpawnInterval;
 
-                    // Option C: HP<=50% で吸引速度アップ + オフスクリーン頻度アップ
+                    // HP<=50% で吸引速度アップ + オフスクリーン頻度アップ
                     var bossHealth = origin.GetComponentInParent<BossHealth>();
                     if (bossHealth != null && bossHealth.GetHpRatio() <= 0.5f)
                     {
@@ -331,7 +331,7 @@ public sealed class Stage4_2_SpellPattern : BulletPattern, IBossPhaseLifecycle
         r.offscreenSpawnTimer = 0f;
         r.lastOffscreenSpawnInterval = 0f;
 
-        // Option C: HP<=50% boost also applies at gravity start (scatter bullets included)
+        // HP<=50% boost also applies at gravity start (scatter bullets included)
         float pullBullets = Mathf.Max(0f, attractPullSpeed);
         float pullPlayer = Mathf.Max(0f, playerPullSpeed);
         var bossHealth = origin.GetComponentInParent<BossHealth>();
@@ -514,7 +514,7 @@ public sealed class Stage4_2_SpellPattern : BulletPattern, IBossPhaseLifecycle
                 float speed = (float)cachedEnemySpeed.GetValue(eb);
 
                 if (dir.sqrMagnitude < 1e-4f)
-                    dir = (Vector2)eb.transform.up;
+                    dir = eb.transform.up;
 
                 return dir.normalized * Mathf.Max(0f, speed);
             }

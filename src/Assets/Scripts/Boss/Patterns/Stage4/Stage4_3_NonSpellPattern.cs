@@ -29,12 +29,11 @@ public sealed class Stage4_3_NonSpellPattern : BulletPattern
         if (dt <= 0f) return;
 
         float r = Mathf.Max(0f, orbitRadius);
-        float wDeg = orbitDegPerSecond;
 
         // 2つの発射地点：同一円周を逆回転
         // ボス差分：インスタンスIDで位相をずらす
-        float phaseOffsetDeg = origin.GetInstanceID() * 0.01f;
-        float deg = (Time.time + phaseOffsetDeg) * wDeg;
+        float timeOffset = origin.GetInstanceID() * 0.01f;
+        float deg = (Time.time + timeOffset) * orbitDegPerSecond;
 
         float a0 = deg * Mathf.Deg2Rad;
         float a1 = (180f - deg) * Mathf.Deg2Rad;

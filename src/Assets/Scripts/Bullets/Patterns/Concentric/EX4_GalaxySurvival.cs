@@ -31,10 +31,10 @@ public class EX4_GalaxySurvival : BulletPattern
         state.cooldown -= Time.deltaTime;
         if (state.cooldown > 0f) return;
 
-        float dt = Mathf.Max(0.02f, interval);
-        state.cooldown = dt;
+        float shotInterval = Mathf.Max(0.02f, interval);
+        state.cooldown = shotInterval;
 
-        state.angle += rotateDegPerSec * dt;
+        state.angle += rotateDegPerSec * shotInterval;
         float wob = Mathf.Sin(t * 0.9f) * wobbleDeg;
 
         int n = Mathf.Max(1, arms);
