@@ -306,8 +306,7 @@ public class EnemySpawner : MonoBehaviour
         void TryAddRoot(GameObject go)
         {
             if (go == null || !go.activeInHierarchy) return;
-            int id = go.GetInstanceID();
-            if (!tmpEnemyBulletRootIds.Add(id)) return;
+            if (!tmpEnemyBulletRootIds.Add(go.GetInstanceID())) return;
             tmpEnemyBulletRoots.Add(go);
         }
 
@@ -326,8 +325,8 @@ public class EnemySpawner : MonoBehaviour
             }
         }
 
-        var scene = FindObjectsByType<EnemyBullet>(FindObjectsInactive.Include, FindObjectsSortMode.None);
-        foreach (var b in scene)
+        var sceneBullets = FindObjectsByType<EnemyBullet>(FindObjectsInactive.Include, FindObjectsSortMode.None);
+        foreach (var b in sceneBullets)
         {
             if (b == null) continue;
             TryAddRoot(b.gameObject);

@@ -81,67 +81,67 @@ public static class BossPhaseCsv
             if (string.IsNullOrWhiteSpace(raw)) continue;
             if (raw.TrimStart().StartsWith("#")) continue;
 
-            var f = ParseCsvLine(raw);
+            var fields = ParseCsvLine(raw);
             int lineNo = i + 1;
 
-            if (!TryGetString(f, col, "phaseType", out string phaseTypeStr))
+            if (!TryGetString(fields, col, "phaseType", out string phaseTypeStr))
             {
                 LogSkip(lineNo, "phaseType");
                 continue;
             }
 
-            if (!TryParsePhaseType(phaseTypeStr, out PhaseType pt))
+            if (!TryParsePhaseType(phaseTypeStr, out PhaseType phaseType))
             {
                 LogSkip(lineNo, "phaseType");
                 continue;
             }
 
-            if (!TryGetInt(f, col, "hp", out int hp) || hp <= 0)
+            if (!TryGetInt(fields, col, "hp", out int hp) || hp <= 0)
             {
                 LogSkip(lineNo, "hp");
                 continue;
             }
 
             // timeLimit（省略時は 0、ただし指定時は float としてパース確認は行う）
-            float timeLimit = GetFloatOrDefault(f, col, "timeLimit", 0f, out bool timeLimitOk);
+            float timeLimit = GetFloatOrDefault(fields, col, "timeLimit", 0f, out bool timeLimitOk);
             if (!timeLimitOk)
             {
                 LogSkip(lineNo, "timeLimit");
                 continue;
             }
 
-            if (!TryGetBool(f, col, "invincible", out bool invincible))
+            if (!TryGetBool(fields, col, "invincible", out bool invincible))
             {
                 LogSkip(lineNo, "invincible");
                 continue;
             }
-            if (!TryGetString(f, col, "patternId", out string pid))
+            if (!TryGetString(fields, col, "patternId", out string patternId))
             {
                 LogSkip(lineNo, "patternId");
                 continue;
             }
-            string movePid = GetStringOrEmpty(f, col, "movePatternId");
+            string movePatternId = GetStringOrEmpty(fields, col, "movePatternId");
 
             // score は省略時 0
-            int score = GetIntOrDefault(f, col, "score", 0, out bool scoreOk);
+            int score = GetIntOrDefault(fields, col, "score", 0, out bool scoreOk);
             if (!scoreOk)
             {
                 LogSkip(lineNo, "score");
                 continue;
             }
 
-            string nameStr = GetStringOrEmpty(f, col, "name");
+            string nameStr = GetStringOrEmpty(fields, col, "name");
 
             rows.Add(new PhaseRow
             {
                 lineNumber = lineNo,
-                phaseType = pt,
+                phaseType = phaseType,
                 name = nameStr,
                 hp = hp,
                 timeLimit = timeLimit,
                 invincible = invincible,
-                patternId = pid,
-                movePatternId = movePid,
+                patternId = patternId,
+                movePatternId = movePatternId,
                 score = score,
             });
         }

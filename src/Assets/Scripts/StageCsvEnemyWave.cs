@@ -27,7 +27,7 @@ public static class StageCsvEnemyWave
         public int? hpOverride;
         public int? scoreOnKillOverride;
 
-        // ★追加：射撃設定
+        // 射撃設定
         // shotType（空なら撃たない）
         public string shotType;
         // shotType別に決められた文字列（カンマ区切り）

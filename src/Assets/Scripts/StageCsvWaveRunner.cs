@@ -95,8 +95,6 @@ public static class StageCsvWaveRunner
             return;
         }
 
-        var moveType = r.moveType;
-        var moveSpeed = r.moveSpeed;
         float jx = Mathf.Abs(r.spawnJitterX) > 0.0001f ? Random.Range(-Mathf.Abs(r.spawnJitterX), Mathf.Abs(r.spawnJitterX)) : 0f;
         float jy = Mathf.Abs(r.spawnJitterY) > 0.0001f ? Random.Range(-Mathf.Abs(r.spawnJitterY), Mathf.Abs(r.spawnJitterY)) : 0f;
 
@@ -115,34 +113,34 @@ public static class StageCsvWaveRunner
         }
 
         // CSVで与えた敵のHPに関する情報はここでセットしてあげる。
-        var ebb = enemy.GetComponent<EnemyBase>();
+        var enemyBase = enemy.GetComponent<EnemyBase>();
 
-        if (ebb != null)
+        if (enemyBase != null)
         {
             if (r.hpOverride.HasValue)
             {
-                ebb.OverrideMaxHp(r.hpOverride.Value);
+                enemyBase.OverrideMaxHp(r.hpOverride.Value);
             }
 
             if (r.scoreOnKillOverride.HasValue)
             {
-                ebb.OverrideScoreOnKill(r.scoreOnKillOverride.Value);
+                enemyBase.OverrideScoreOnKill(r.scoreOnKillOverride.Value);
             }
 
             // 射撃パラメータ上書き（EnemyShotPatternが無くてもセットできるように）
             if (r.shotIntervalOverride.HasValue)
             {
-                ebb.OverrideShotInterval(r.shotIntervalOverride.Value);
+                enemyBase.OverrideShotInterval(r.shotIntervalOverride.Value);
             }
             if (r.bulletSpeedOverride.HasValue)
             {
-                ebb.OverrideBulletSpeed(r.bulletSpeedOverride.Value);
+                enemyBase.OverrideBulletSpeed(r.bulletSpeedOverride.Value);
             }
         }
 
         // Move を付与（失敗したら敵を破棄）
         if (!EnemyMoveTypeRegistry.TryAttach(
-                enemy, moveType, moveSpeed, r.moveArgsRaw, r.lineNumber,
+                enemy, r.moveType, r.moveSpeed, r.moveArgsRaw, r.lineNumber,
                 out string moveErrMessage))
         {
             Debug.LogWarning($"[CSV] line={r.lineNumber} {moveErrMessage}. Enemy destroyed.");
@@ -151,11 +149,11 @@ public static class StageCsvWaveRunner
         }
 
         // 射撃種類
-        if (ebb != null)
+        if (enemyBase != null)
         {
             if (string.IsNullOrWhiteSpace(r.shotType))
             {
-                ebb.DisableShooting();
+                enemyBase.DisableShooting();
             }
             else
             { 
@@ -163,13 +161,13 @@ public static class StageCsvWaveRunner
                         r.shotType, r.shotArgsRaw,
                         out var shot, out string shotErr))
                 {
-                    ebb.SetShotPattern(shot);           
+                    enemyBase.SetShotPattern(shot);           
                 }
                 else
                 {
                     Debug.LogWarning(
                                 $"[CSV] line={r.lineNumber} shotType error. type='{r.shotType}' args='{r.shotArgsRaw}'. {shotErr}. Shooting disabled.");
-                    ebb.DisableShooting();
+                    enemyBase.DisableShooting();
                 }
             }
         }
