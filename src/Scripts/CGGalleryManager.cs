@@ -191,15 +191,13 @@ public class CGGalleryManager : MonoBehaviour
     private Sprite LoadLockedSprite(int n)
     {
         // Resources/<resourcesRoot>/n_l
-        string key = $"{n}_l";
-        return LoadSpriteByKey(key);
+        return LoadSpriteByKey($"{n}_l");
     }
 
     private Sprite LoadPageSprite(int n, int m)
     {
         // Resources/<resourcesRoot>/n_m
-        string key = $"{n}_{m}";
-        return LoadSpriteByKey(key);
+        return LoadSpriteByKey($"{n}_{m}");
     }
 
     private Sprite LoadSpriteByKey(string fileNameWithoutPath)

@@ -43,10 +43,10 @@ public class EnemySpiralPattern : EnemyShotPattern, IShotCsvConfigurable
     // 右回転か左回転か（±）
     [SerializeField] private bool clockwise = true;
 
-    public EnemySpiralPattern Configure(float speed = 5.5f, float angularSpeedDegPerShot = 18f, bool clockwise = true)
+    public EnemySpiralPattern Configure(float speed = 5.5f, float angularSpeedDegPerSec = 18f, bool clockwise = true)
     {
         this.speed = speed;
-        this.angularSpeedDegPerShot = angularSpeedDegPerShot;
+        this.angularSpeedDegPerShot = angularSpeedDegPerSec;
         this.clockwise = clockwise;
         return this;
     }

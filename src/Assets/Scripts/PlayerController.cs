@@ -248,8 +248,8 @@ public class PlayerController : MonoBehaviour
 
         // 弾速は prefab 側を優先
         float spd = 12f;
-        var b0 = prefab.GetComponent<Bullet>();
-        if (b0 != null) spd = Mathf.Max(0.01f, b0.speed);
+        var prefabBullet = prefab.GetComponent<Bullet>();
+        if (prefabBullet != null) spd = Mathf.Max(0.01f, prefabBullet.speed);
 
         float elapsed = 0f;
         float acc = 0f;
@@ -488,11 +488,11 @@ public class PlayerController : MonoBehaviour
         optionRightRoot.SetPositionAndRotation(wR, Quaternion.identity);
         optionLeftSpinPivot.localRotation = Quaternion.Euler(0f, 0f, optionMarkerSpinAngleLeftDeg);
         optionRightSpinPivot.localRotation = Quaternion.Euler(0f, 0f, optionMarkerSpinAngleRightDeg);
-        float shipScaleX = Mathf.Max(0.0001f, optionPosMarkerScale);
+        float markerScale = Mathf.Max(0.0001f, optionPosMarkerScale);
         float parentScaleX = Mathf.Abs(transform.lossyScale.x);
         if (parentScaleX < 0.00001f)
             parentScaleX = 1f;
-        float localScale = shipScaleX / parentScaleX;
+        float localScale = markerScale / parentScaleX;
         optionLeftRoot.localScale = Vector3.one * localScale;
         optionRightRoot.localScale = Vector3.one * localScale;
         optionLeftSr.enabled = true;
@@ -703,30 +703,30 @@ public class PlayerController : MonoBehaviour
     /// </summary>
     private void SpawnOptionFan(Vector3 origin, float speed)
     {
-        float a1 = Mathf.Abs(optionFanAngle1);
-        float a2 = Mathf.Abs(optionFanAngle2);
+        float fanAngle1 = Mathf.Abs(optionFanAngle1);
+        float fanAngle2 = Mathf.Abs(optionFanAngle2);
 
         var opt = GetOptionBulletPrefabOrFallback();
-        // 合計 5発：0°, +a1, -a1, +a2, -a2（左右対称）
+        // 合計 5発：0°, +fanAngle1, -fanAngle1, +fanAngle2, -fanAngle2（左右対称）
         SpawnStraight(opt, origin, speed, Vector2.up, optionBulletPower);
-        SpawnStraight(opt, origin, speed, RotateUpDeg(a1), optionBulletPower);
-        SpawnStraight(opt, origin, speed, RotateUpDeg(-a1), optionBulletPower);
-        SpawnStraight(opt, origin, speed, RotateUpDeg(a2), optionBulletPower);
-        SpawnStraight(opt, origin, speed, RotateUpDeg(-a2), optionBulletPower);
+        SpawnStraight(opt, origin, speed, RotateUpDeg(fanAngle1), optionBulletPower);
+        SpawnStraight(opt, origin, speed, RotateUpDeg(-fanAngle1), optionBulletPower);
+        SpawnStraight(opt, origin, speed, RotateUpDeg(fanAngle2), optionBulletPower);
+        SpawnStraight(opt, origin, speed, RotateUpDeg(-fanAngle2), optionBulletPower);
     }
 
     private void SpawnOptionFanHalfAngle(Vector3 origin, float speed)
     {
-        // 角度を半分にする（±a1/2, ±a2/2）
-        float a1 = Mathf.Abs(optionFanAngle1) * 0.5f;
-        float a2 = Mathf.Abs(optionFanAngle2) * 0.5f;
+        // 角度を半分にする（±fanAngle1/2, ±fanAngle2/2）
+        float fanAngle1 = Mathf.Abs(optionFanAngle1) * 0.5f;
+        float fanAngle2 = Mathf.Abs(optionFanAngle2) * 0.5f;
 
         var opt = GetOptionBulletPrefabOrFallback();
         SpawnStraight(opt, origin, speed, Vector2.up, optionBulletPower);
-        SpawnStraight(opt, origin, speed, RotateUpDeg(a1), optionBulletPower);
-        SpawnStraight(opt, origin, speed, RotateUpDeg(-a1), optionBulletPower);
-        SpawnStraight(opt, origin, speed, RotateUpDeg(a2), optionBulletPower);
-        SpawnStraight(opt, origin, speed, RotateUpDeg(-a2), optionBulletPower);
+        SpawnStraight(opt, origin, speed, RotateUpDeg(fanAngle1), optionBulletPower);
+        SpawnStraight(opt, origin, speed, RotateUpDeg(-fanAngle1), optionBulletPower);
+        SpawnStraight(opt, origin, speed, RotateUpDeg(fanAngle2), optionBulletPower);
+        SpawnStraight(opt, origin, speed, RotateUpDeg(-fanAngle2), optionBulletPower);
     }
 
     private GameObject GetOptionBulletPrefabOrFallback()

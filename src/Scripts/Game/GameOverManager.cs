@@ -61,11 +61,11 @@ public class GameOverManager : MonoBehaviour
 
             boundHealth?.ResetToMaxHP();
 
-            var ts = boundHealth != null ? boundHealth.transform : null;
-            if (ts != null)
+            var playerTransform = boundHealth != null ? boundHealth.transform : null;
+            if (playerTransform != null)
             {
                 var sp = PlayerSpawner.LastSpawnPosition;
-                ts.position = new Vector3(sp.x, sp.y, ts.position.z);
+                playerTransform.position = new Vector3(sp.x, sp.y, playerTransform.position.z);
             }
 
             // ★被弾からの復活時も無敵を開始

@@ -133,7 +133,7 @@ public class StageManager : MonoBehaviour
         if (n == LastExBoss)
             return spawner.SpawnExBossStage5();
 
-        BossHealth boss = n < 4 ? spawner.SpawnBoss(n) : spawner.SpawnFinalBossStage4();
+        BossHealth boss = n < LastStoryStage ? spawner.SpawnBoss(n) : spawner.SpawnFinalBossStage4();
         var controller = boss != null ? boss.GetComponent<BossSpellCardController>() : null;
         controller?.Initialize($"Ex{n}Boss");
         return boss;

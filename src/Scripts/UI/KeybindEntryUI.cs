@@ -384,11 +384,11 @@ public class KeybindEntryUI : MonoBehaviour
     private void RestoreActionAfterRebind()
     {
         var a = rebindAction;
-        bool was = rebindActionWasEnabled;
+        bool wasEnabled = rebindActionWasEnabled;
         rebindAction = null;
         rebindActionWasEnabled = false;
 
-        if (a != null && was && !a.enabled)
+        if (a != null && wasEnabled && !a.enabled)
         {
             try { a.Enable(); } catch { }
         }

@@ -22,7 +22,7 @@ public static class PlayerSelectManager
     /// </summary>
     public static void Save(int id)
     {
-        SelectedId = 0;
-        SaveDataStore.SetSelectedCharacterId(0);
+        SelectedId = Alice;
+        SaveDataStore.SetSelectedCharacterId(Alice);
     }
 }

@@ -116,12 +116,12 @@ public static class GameObjectPool
 
         GameObject created = UnityEngine.Object.Instantiate(prefab, position, rotation);
 
-        if (!created.TryGetComponent<PooledObject>(out PooledObject makerCheck))
+        if (!created.TryGetComponent<PooledObject>(out PooledObject createdPooled))
         {
-            makerCheck = created.AddComponent<PooledObject>();
+            createdPooled = created.AddComponent<PooledObject>();
         }
 
-        makerCheck.SetPrefabKey(prefabKey);
+        createdPooled.SetPrefabKey(prefabKey);
         RegisterCreated(prefabKey);
         EnsureBaseMonoTypesRecorded(prefabKey, created);
 
@@ -140,14 +140,14 @@ public static class GameObjectPool
 
         HitPuffFxRuntime.TrySpawnOnEnemyBulletDespawn(go);
 
-        PooledObject e = go.GetComponent<PooledObject>();
-        if (e == null || e.PrefabKey == 0)
+        PooledObject pooled = go.GetComponent<PooledObject>();
+        if (pooled == null || pooled.PrefabKey == 0)
         {
             UnityEngine.Object.Destroy(go);
             return;
         }
 
-        Pool pool = GetOrCreatePool(e.PrefabKey, go.name);
+        Pool pool = GetOrCreatePool(pooled.PrefabKey, go.name);
         int instanceId = go.GetInstanceID();
 
         // 再入した GameObject の重複プッシュ防止
@@ -163,7 +163,7 @@ public static class GameObjectPool
             return;
         }
 
-        ResetToBaseMonoBehaviours(go, e.PrefabKey);
+        ResetToBaseMonoBehaviours(go, pooled.PrefabKey);
         go.SetActive(false);
         go.transform.SetParent(pool.parent, false);
         pool.inactiveInstanceIds.Add(instanceId);
@@ -219,9 +219,9 @@ public static class GameObjectPool
     /// </summary>
     internal static void NotifyPooledObjectDestroyed(int prefabKey, int instanceId)
     {
-        if (prefabKey != 0 && pools.TryGetValue(prefabKey, out var dead) && dead != null)
+        if (prefabKey != 0 && pools.TryGetValue(prefabKey, out var pool) && pool != null)
         {
-            dead.inactiveInstanceIds.Remove(instanceId);
+            pool.inactiveInstanceIds.Remove(instanceId);
         }
 
         if (prefabKey == 0 || !createdCountByPrefabKey.TryGetValue(prefabKey, out int c))
@@ -361,9 +361,9 @@ public static class GameObjectPool
                         continue;
                     }
 
-                    if (mbAlloc is IPoolPersistentMonoBehaviour persistent2)
+                    if (mbAlloc is IPoolPersistentMonoBehaviour persistent)
                     {
-                        persistent2.OnReturnedToPool();
+                        persistent.OnReturnedToPool();
                         continue;
                     }
 

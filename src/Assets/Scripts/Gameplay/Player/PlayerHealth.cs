@@ -72,7 +72,7 @@ public class PlayerHealth : MonoBehaviour
     /// </summary>
     public float GetHpRatio()
     {
-        return (float)currentHp / (float)maxHp;
+        return (float)currentHp / maxHp;
     }
 
     private void NotifyHpChanged()

@@ -146,8 +146,7 @@ public class PlayerHitbox : MonoBehaviour
             return;
         }
 
-        Vector3 center = transform.position;
-        StartCoroutine(CoHitConfirmPuffs(center));
+        StartCoroutine(CoHitConfirmPuffs(transform.position));
     }
 
     private IEnumerator CoHitConfirmPuffs(Vector3 center)

@@ -269,8 +269,7 @@ public static class StagePoolWarmup
 
         if (cache == null)
         {
-            System.Type t = refs.GetType();
-            cache = t.GetProperty(propName, RefFlags);
+            cache = refs.GetType().GetProperty(propName, RefFlags);
         }
 
         try
@@ -326,8 +325,8 @@ public static class StagePoolWarmup
             if (prefab == null)
                 yield break;
 
-            int creators = GetCreatedCountSafe(prefab);
-            int missing = target - creators;
+            int createdCount = GetCreatedCountSafe(prefab);
+            int missing = target - createdCount;
             if (missing <= 0)
                 yield break;
 
@@ -354,14 +353,13 @@ public static class StagePoolWarmup
             if (prefab == null)
                 yield break;
 
-            int total = target;
             int perFrame = Mathf.Max(1, InstantiateCreatesPerFrame);
             Vector3 pos = new Vector3(9999f, 9999f, 0f);
             List<GameObject> batchList = new List<GameObject>(perFrame);
-            for (int created = 0; created < total;)
+            for (int created = 0; created < target;)
             {
                 batchList.Clear();
-                int count = Mathf.Min(perFrame, total - created);
+                int count = Mathf.Min(perFrame, target - created);
                 for (int i = 0; i < count; i++)
                 {
                     GameObject go = Object.Instantiate(prefab, pos, Quaternion.identity);

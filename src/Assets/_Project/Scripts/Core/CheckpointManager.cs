@@ -8,7 +8,7 @@ public class CheckpointManager : MonoBehaviour
     public Checkpoint Current { get; private set; } = Checkpoint.StageIntro;
 
     // EX は「選んだ Boss 番号」が最初のチェックポイント。
-    // Bossiidx（1〜5）に合わせて持つ。
+    // RunContext.ExBossIndex（1〜5）に合わせて持つ。
     public int CurrentExBossIndex { get; private set; } = 1;
 
     public void ResetForNewStoryRun(int startStage = 1)

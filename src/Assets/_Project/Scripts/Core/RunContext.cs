@@ -53,7 +53,7 @@ public static class RunContext
     {
         CurrentMode = Mode.Story;
         LoadStoryDifficulty();
-        SelectedCharacterId = 0;
+        SelectedCharacterId = PlayerSelectManager.Alice;
         HasContinued = false;
         ExBossIndex = 1;
     }
@@ -62,7 +62,7 @@ public static class RunContext
     {
         CurrentMode = Mode.Ex;
         CurrentDifficulty = Difficulty.Ex;
-        SelectedCharacterId = 0;
+        SelectedCharacterId = PlayerSelectManager.Alice;
         HasContinued = false;
         ExBossIndex = 1;
     }

@@ -513,24 +513,24 @@ public static class SaveDataStore
         bool any = false;
 
         // 1) Most likely format: "{ entries: [ {unixTime, characterId, score} ] }"
-        string s1 = PlayerPrefs.GetString(LegacyScoreStory, "");
-        if (!string.IsNullOrWhiteSpace(s1))
+        string storyJson = PlayerPrefs.GetString(LegacyScoreStory, "");
+        if (!string.IsNullOrWhiteSpace(storyJson))
         {
             try
             {
-                var wrap = JsonUtility.FromJson<LegacyScoreWrapperSimple>(s1);
+                var wrap = JsonUtility.FromJson<LegacyScoreWrapperSimple>(storyJson);
                 d.scoreHistory.storyEntries = wrap?.entries ?? new List<ScoreEntry>();
                 any = true;
             }
             catch { }
         }
 
-        string s2 = PlayerPrefs.GetString(LegacyScoreEx, "");
-        if (!string.IsNullOrWhiteSpace(s2))
+        string exJson = PlayerPrefs.GetString(LegacyScoreEx, "");
+        if (!string.IsNullOrWhiteSpace(exJson))
         {
             try
             {
-                var wrap = JsonUtility.FromJson<LegacyScoreWrapperSimple>(s2);
+                var wrap = JsonUtility.FromJson<LegacyScoreWrapperSimple>(exJson);
                 d.scoreHistory.exEntries = wrap?.entries ?? new List<ScoreEntry>();
                 any = true;
             }
@@ -542,13 +542,13 @@ public static class SaveDataStore
 
         // 2) Older unified format with mode/continued.
         // Continued rows are skipped; mode 1 goes to EX, everything else to story.
-        string s3 = PlayerPrefs.GetString(LegacyScoreAll, "");
-        if (string.IsNullOrWhiteSpace(s3))
+        string allJson = PlayerPrefs.GetString(LegacyScoreAll, "");
+        if (string.IsNullOrWhiteSpace(allJson))
             return false;
 
         try
         {
-            var wrap = JsonUtility.FromJson<LegacyScoreWrapper>(s3);
+            var wrap = JsonUtility.FromJson<LegacyScoreWrapper>(allJson);
             var entries = wrap?.entries ?? new List<LegacyScoreEntry>();
 
             var story = new List<ScoreEntry>();

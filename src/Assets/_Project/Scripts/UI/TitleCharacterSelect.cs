@@ -11,7 +11,7 @@ public class TitleCharacterSelect : MonoBehaviour
         Refresh();
     }
 
-    public void SelectAlice() { PlayerSelectManager.Save(0); Refresh(); }
+    public void SelectAlice() { PlayerSelectManager.Save(PlayerSelectManager.Alice); Refresh(); }
 
     void Refresh()
     {
